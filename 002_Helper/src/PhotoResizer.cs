@@ -21,7 +21,7 @@ namespace Helper
             {
                 Size conversionSize = new Size(CONST_SIZE, CONST_SIZE);
 
-                Image original = Image.FromFile(pathToImage);
+                Image original = Image.FromStream(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(pathToImage)));
 
                 Int32 originalWidth = original.Width;
                 Int32 originalHeight = original.Height;
@@ -79,7 +79,8 @@ namespace Helper
                     myEncoderParameters.Param[0] = myEncoderParameter;
                     // Quality 95 on a 0–100 scale. If no JPEG codec is found the encoder is null
                     // and Save throws, which leads to the empty-string return.
-                    convertedBitmap.Save(photoTargetPath, jpgEncoder, myEncoderParameters);
+                    using (System.IO.Stream target = System.IO.File.Create(photoTargetPath))
+                        convertedBitmap.Save(target, jpgEncoder, myEncoderParameters);
                 }
                 catch(Exception ex)
                 {
@@ -121,9 +122,8 @@ namespace Helper
         {
             String destinationPath = String.Empty;
 
-            // Cuts at the first dot anywhere in the path, so "C:\a.b\pic.png" becomes
-            // "C:\a_resized.jpg".
-            destinationPath = pathToImage.Split(new Char[] { '.' })[0] + "_resized.jpg";
+            // Only the file's extension is cut, so "C:\a.b\pic.png" becomes "C:\a.b\pic_resized.jpg".
+            destinationPath = System.IO.Path.ChangeExtension(pathToImage, null) + "_resized.jpg";
 
             return destinationPath;
         }

@@ -736,6 +736,7 @@ namespace sysync_csharp
             bool errorOccured = true;
             string currentMethodName = MethodBase.GetCurrentMethod().Name;
             string errorString = string.Empty;
+            object info;
 
             try
             {
@@ -798,7 +799,6 @@ namespace sysync_csharp
                     }
                 }
 
-                object info;
                 StringBuilder sb = new StringBuilder();
                 string fieldSeparator = ":";
                 string lineSeparator = "\r\n";

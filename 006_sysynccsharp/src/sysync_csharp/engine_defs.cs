@@ -89,4 +89,31 @@ namespace sysync_csharp
         public const short PEV_DISPLAY100 = 14;
         public const short PEV_SYNCEND = 24;
     }
+
+    /// <summary>
+    /// The session step commands and responses of engine_defs as an enum.
+    /// </summary>
+    public enum TEngine_StepCmd : short
+    {
+        STEPCMD_CLIENTSTART = engine_defs.STEPCMD_CLIENTSTART,
+        STEPCMD_CLIENTAUTOSTART = engine_defs.STEPCMD_CLIENTAUTOSTART,
+        STEPCMD_STEP = engine_defs.STEPCMD_STEP,
+        STEPCMD_GOTDATA = engine_defs.STEPCMD_GOTDATA,
+        STEPCMD_SENTDATA = engine_defs.STEPCMD_SENTDATA,
+        STEPCMD_SUSPEND = engine_defs.STEPCMD_SUSPEND,
+        STEPCMD_ABORT = engine_defs.STEPCMD_ABORT,
+        STEPCMD_TRANSPFAIL = engine_defs.STEPCMD_TRANSPFAIL,
+        STEPCMD_TIMEOUT = engine_defs.STEPCMD_TIMEOUT,
+        STEPCMD_SAN_CHECK = engine_defs.STEPCMD_SAN_CHECK,
+        STEPCMD_AUTOSYNC_CHECK = engine_defs.STEPCMD_AUTOSYNC_CHECK,
+        STEPCMD_OK = engine_defs.STEPCMD_OK,
+        STEPCMD_PROGRESS = engine_defs.STEPCMD_PROGRESS,
+        STEPCMD_ERROR = engine_defs.STEPCMD_ERROR,
+        STEPCMD_SENDDATA = engine_defs.STEPCMD_SENDDATA,
+        STEPCMD_NEEDDATA = engine_defs.STEPCMD_NEEDDATA,
+        STEPCMD_DONE = engine_defs.STEPCMD_DONE,
+        STEPCMD_RESTART = engine_defs.STEPCMD_RESTART,
+        STEPCMD_NEEDSYNC = engine_defs.STEPCMD_NEEDSYNC,
+        STEPCMD_OUTLOOKCLOSED = engine_defs.STEPCMD_OUTLOOKCLOSED
+    }
 }

@@ -46,6 +46,11 @@ namespace sysync_csharp
         PEV_SUSPENDING,  // session is suspending            [Extra1=EngTransResume=&1, EngProgReset=&2...TBD...]
         // events in the range from 128 to 255 are reserved
         PEV_CUSTOM_START = 128,
+        // custom events of this client's engine
+        PEV_DBAPCOUNT,      // reading the local datastore     [Extra1=items read] [Extra2=items in all]
+        PEV_RECEIVING,      // applying the server's changes   [Extra1=items done] [Extra2=items in all]
+        PEV_SENDING,        // sending local items             [Extra1=items sent] [Extra2=items in all]
+        PEV_CHANGETOTALS,   // local changes made by the sync  [Extra1=added] [Extra2=updated] [Extra3=deleted]
         PEV_CUSTOM_END = 255
     }
 
