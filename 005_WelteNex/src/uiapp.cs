@@ -855,7 +855,7 @@ namespace WelteNex
       {
           // A cancel request is turned into one ABORT step for the engine, and the flag is reset
           // so the abort is sent only once. If the mail client was closed, the caller gets the
-          // retry-session code instead.
+          // retry-session code instead. A pause request becomes one SUSPEND step the same way.
           if (cancellationPending)
           {
               stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_ABORT;
@@ -870,6 +870,13 @@ namespace WelteNex
                   outlookClosed = false;
               }
               cancellationPending = false;
+          }
+          else if (suspendPending)
+          {
+              stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_SUSPEND;
+              commandStep = stepCmd;
+              syncWasPaused = true;
+              suspendPending = false;
           }
 
           // execute the session step
