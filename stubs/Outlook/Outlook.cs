@@ -80,16 +80,22 @@ namespace Microsoft.Office.Interop.Outlook
 
     public class MAPIFolder
     {
+        internal ItemsEvents_ItemChangeEventHandler ItemChange;
+        internal ItemsEvents_ItemRemoveEventHandler ItemRemove;
+
         public string Name { get { return "Contacts"; } }
-        public Items Items { get; } = new Items();
+        /// <summary>
+        /// The contacts as the file holds them now, so changes made by another process are seen.
+        /// </summary>
+        public Items Items { get { return new Items(this); } }
         public Folders Folders { get; } = new Folders();
     }
 
     public class Folders : List<MAPIFolder> { }
 
     /// <summary>
-    /// The contacts of the file, read when the folder is first opened. Save and Delete write the
-    /// file at once and raise ItemChange and ItemRemove.
+    /// The contacts of the file. Save and Delete write the file at once and raise the folder's
+    /// ItemChange and ItemRemove, whichever Items object they were hooked on.
     /// </summary>
     public class Items : IEnumerable
     {
@@ -100,12 +106,14 @@ namespace Microsoft.Office.Interop.Outlook
         internal static string FilePath { get { return Path.Combine(Folder, "Contacts.xml"); } }
 
         private readonly List<ContactItem> list = new List<ContactItem>();
+        private readonly MAPIFolder folder;
 
-        public event ItemsEvents_ItemChangeEventHandler ItemChange;
-        public event ItemsEvents_ItemRemoveEventHandler ItemRemove;
+        public event ItemsEvents_ItemChangeEventHandler ItemChange { add { folder.ItemChange += value; } remove { folder.ItemChange -= value; } }
+        public event ItemsEvents_ItemRemoveEventHandler ItemRemove { add { folder.ItemRemove += value; } remove { folder.ItemRemove -= value; } }
 
-        public Items()
+        internal Items(MAPIFolder folder)
         {
+            this.folder = folder;
             XDocument doc = Load();
             foreach (XElement e in doc.Root.Elements("Contact"))
                 list.Add(new ContactItem(this, e));
@@ -150,14 +158,14 @@ namespace Microsoft.Office.Interop.Outlook
             Write(doc => { Find(doc, contact.EntryID)?.Remove(); doc.Root.Add(contact.ToXml()); });
             if (!list.Contains(contact))
                 list.Add(contact);
-            ItemChange?.Invoke(contact);
+            folder.ItemChange?.Invoke(contact);
         }
 
         internal void Deleted(ContactItem contact)
         {
             Write(doc => Find(doc, contact.EntryID)?.Remove());
             list.Remove(contact);
-            ItemRemove?.Invoke();
+            folder.ItemRemove?.Invoke();
         }
     }
 
