@@ -90,6 +90,7 @@ namespace WelteNex
                 uiapp.outlookClosed = true;
             };
 
+            Settings.Load();
             LoadPreferences();
             LabelVersion1Text = "Sync Client " + GetType().Assembly.GetName().Version;
             LabelVersion2Text = "DB plugin " + typeof(sysync_csharp.dbapi_outlook).Assembly.GetName().Version;

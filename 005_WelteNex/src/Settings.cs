@@ -18,19 +18,25 @@ namespace WelteNex
             get { return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Quarazo\\Settings.xml"; }
         }
 
+        /// <summary>
+        /// Reads the saved preferences; the window does so when it opens.
+        /// </summary>
+        public static void Load()
+        {
+            DataSet ds = new DataSet("ApplicationSettings");
+            if (File.Exists(SettingsFilePath))
+                ds.ReadXml(SettingsFilePath);
+            table = ds.Tables.Contains(TableName) ? ds.Tables[TableName] : ds.Tables.Add(TableName);
+            if (table.Rows.Count == 0)
+                table.Rows.Add(table.NewRow());
+        }
+
         private static DataRow Row
         {
             get
             {
                 if (table == null)
-                {
-                    DataSet ds = new DataSet("ApplicationSettings");
-                    if (File.Exists(SettingsFilePath))
-                        ds.ReadXml(SettingsFilePath);
-                    table = ds.Tables.Contains(TableName) ? ds.Tables[TableName] : ds.Tables.Add(TableName);
-                    if (table.Rows.Count == 0)
-                        table.Rows.Add(table.NewRow());
-                }
+                    Load();
                 return table.Rows[0];
             }
         }
