@@ -211,8 +211,13 @@ namespace Microsoft.Office.Interop.Outlook
             return DateTime.TryParse(Get(name), out value) ? value : None;
         }
 
+        /// <summary>
+        /// As in Outlook, a date lies between 1601 and 4500; 4501-01-01 means none.
+        /// </summary>
         private void SetDate(DateTime value, [CallerMemberName] string name = null)
         {
+            if (value.Date != None && (value.Year < 1601 || value.Year > 4500))
+                throw new ArgumentOutOfRangeException(name, "The date must lie between 1601 and 4500.");
             Set(value.Date == None ? "" : value.ToString("s"), name);
         }
 

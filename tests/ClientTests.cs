@@ -1,0 +1,221 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Helper;
+using WelteNex;
+using Xunit;
+using Outlook = Microsoft.Office.Interop.Outlook;
+
+/// <summary>
+/// The client's jobs through its window, with the sync server stand-in on loopback and the
+/// contacts in the Outlook stand-in's file.
+/// </summary>
+public class ClientTests : IDisposable
+{
+    internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    private static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    private readonly string serverFolder = Path.Combine(Path.GetTempPath(), "server_" + Guid.NewGuid().ToString("N"));
+    private readonly string url;
+    private Process server;
+    internal QuarazoSyncClient form;
+
+    public ClientTests()
+    {
+        foreach (string path in new[] { "Outlook", "Quarazo" })
+            if (Directory.Exists(Path.Combine(AppData, path)))
+                Directory.Delete(Path.Combine(AppData, path), true);
+        OutlookInstance.NullifyOutlookInstance();
+        uiapp.cancellationPending = uiapp.suspendPending = uiapp.outlookClosed = uiapp.syncWasPaused = false;
+        Directory.CreateDirectory(serverFolder);
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/sync/";
+        free.Stop();
+    }
+
+    public void Dispose()
+    {
+        if (form != null && !form.IsDisposed)
+            form.Close();
+        if (server != null && !server.HasExited)
+            server.Kill();
+        Directory.Delete(serverFolder, true);
+    }
+
+    internal static Process Start(string file, string arguments)
+    {
+        return Process.Start(new ProcessStartInfo(Path.Combine(Bin, file), arguments) { UseShellExecute = false, RedirectStandardOutput = true });
+    }
+
+    internal static void Pump(Func<bool> done, int seconds = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!done() && DateTime.Now < end)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    private void StartServer(string password = "secret")
+    {
+        server = Start("SyncServer.exe", url + " \"" + serverFolder + "\" ann " + password);
+        Pump(() => { try { new TcpClient("127.0.0.1", new Uri(url).Port).Close(); return true; } catch (SocketException) { return false; } });
+    }
+
+    /// <summary>
+    /// Opens the window and points it at the server through its Preferences tab.
+    /// </summary>
+    private void OpenClient(string password = "secret")
+    {
+        form = new QuarazoSyncClient();
+        form.Show();
+        form.textServerURL.Text = url;
+        form.textUser.Text = "ann";
+        form.textPassword.Text = password;
+        form.buttonSavePreferences.PerformClick();
+    }
+
+    private static Outlook.ContactItem AddOutlookContact(string first, string last)
+    {
+        Outlook.ContactItem contact = (Outlook.ContactItem)new Outlook.ApplicationClass().CreateItem(Outlook.OlItemType.olContactItem);
+        contact.FirstName = first;
+        contact.LastName = last;
+        contact.Save();
+        return contact;
+    }
+
+    private static Outlook.ContactItem[] OutlookContacts()
+    {
+        return new Outlook.ApplicationClass().GetNamespace("MAPI").GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts).Items.Cast<Outlook.ContactItem>().ToArray();
+    }
+
+    private void SyncNow()
+    {
+        form.buttonSyncNow.PerformClick();
+        Pump(() => form.ButtonSyncNowVisibility);
+    }
+
+    /// <summary>
+    /// A clicks B while the sync that A starts runs: the timer fires between the engine's steps.
+    /// </summary>
+    private void ClickDuringSync(Button a, Action b)
+    {
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1 };
+        timer.Tick += (s, e) => { timer.Stop(); b(); };
+        timer.Start();
+        a.PerformClick();
+        Pump(() => form.ButtonSyncNowVisibility || form.ButtonResumeVisibility);
+    }
+
+    [Fact]
+    public void PreferencesAreKeptAndUsedByTheNextSync()
+    {
+        StartServer();
+        OpenClient();
+        form.textProxyServer.Text = "proxy.invalid";
+        form.textProxyPort.Text = "3128";
+        form.buttonSavePreferences.PerformClick();
+        form.Close();
+
+        form = new QuarazoSyncClient();
+        form.Show();
+        Assert.Equal(url, form.textServerURL.Text);
+        Assert.Equal("3128", form.textProxyPort.Text);
+        Assert.Equal(url, uiapp.fServerURL);
+        Assert.Equal("proxy.invalid", Settings.ProxyServer);
+
+        // The proxy does not resolve, so the next sync can't reach the server through it.
+        SyncNow();
+        Assert.Contains("could not be reached", form.LabelErrorsText);
+    }
+
+    [Fact]
+    public void SyncNowSyncsContactsBothWays()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        File.WriteAllText(Path.Combine(serverFolder, "sam.txt"), "2:Sam\r\n3:Server\r\n9:Example Ltd\r\n50;BLOBID=50\r\n");
+        using (Bitmap photo = new Bitmap(40, 30))
+            photo.Save(Path.Combine(serverFolder, "sam.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+        OpenClient();
+
+        SyncNow();
+        Assert.Equal("Sync done.", form.LabelCurrentActionText);
+        Assert.Equal("Added: 1, Updated: 0, Deleted: 0", form.LabelOtherInformationText);
+        Assert.DoesNotContain("never", form.LabelLastSyncedText);
+        Outlook.ContactItem sam = OutlookContacts().Single(c => c.FirstName == "Sam");
+        Assert.Equal("Example Ltd", sam.CompanyName);
+        Assert.True(sam.HasPicture);
+        string olga = Directory.GetFiles(serverFolder, "*.txt").Single(f => File.ReadAllText(f).Contains("2:Olga"));
+        Assert.Equal(sam.EntryID + ".txt", Path.GetFileName(Directory.GetFiles(serverFolder, "*.txt").Single(f => f != olga)));
+
+        // Sam changes and Olga goes on the server.
+        string samFile = Path.Combine(serverFolder, sam.EntryID + ".txt");
+        File.WriteAllText(samFile, File.ReadAllText(samFile).Replace("3:Server", "3:Changed"));
+        File.Delete(olga);
+        SyncNow();
+        Assert.Equal("Added: 0, Updated: 1, Deleted: 1", form.LabelOtherInformationText);
+        Assert.Equal("Changed", OutlookContacts().Single().LastName);
+    }
+
+    [Fact]
+    public void AWrongPasswordShowsTheRefusal()
+    {
+        StartServer();
+        OpenClient("wrong");
+        SyncNow();
+        Assert.Equal("Sync failed.", form.LabelCurrentActionText);
+        Assert.Contains("refused", form.LabelErrorsText);
+        Assert.Contains("never", form.LabelLastSyncedText);
+    }
+
+    [Fact]
+    public void CancelEndsTheRunningSync()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        OpenClient();
+        ClickDuringSync(form.buttonSyncNow, () => form.buttonCancel.PerformClick());
+        Assert.Equal("Sync cancelled.", form.LabelCurrentActionText);
+        Assert.Empty(Directory.GetFiles(serverFolder, "*.txt"));
+    }
+
+    [Fact]
+    public void PauseThenResumeFinishesTheSync()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        OpenClient();
+        ClickDuringSync(form.buttonSyncNow, () => form.buttonPause.PerformClick());
+        Assert.Equal("Sync paused.", form.LabelCurrentActionText);
+        Assert.True(form.ButtonResumeVisibility);
+        Assert.Empty(Directory.GetFiles(serverFolder, "*.txt"));
+
+        form.buttonResume.PerformClick();
+        Pump(() => form.ButtonSyncNowVisibility && !form.ButtonResumeVisibility);
+        Assert.Equal("Sync done.", form.LabelCurrentActionText);
+        Assert.Single(Directory.GetFiles(serverFolder, "*.txt"));
+    }
+
+    [Fact]
+    public void TheErrorLogListsAContactThatFailed()
+    {
+        StartServer();
+        // Outlook takes no birthday before 1601, so this contact fails when it is written.
+        File.WriteAllText(Path.Combine(serverFolder, "bad.txt"), "2:Bea\r\n3:Broken\r\n46:1500-01-01\r\n");
+        OpenClient();
+        SyncNow();
+        Assert.True(form.LabelViewErrorLogVisibility);
+        form.linkViewErrorLog.Visible = true;
+        form.linkViewErrorLog.GetType().GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(form.linkViewErrorLog, new object[] { new LinkLabelLinkClickedEventArgs(form.linkViewErrorLog.Links[0]) });
+        Assert.Contains("Bea Broken: ", form.errorLog.Text);
+    }
+}
