@@ -28,7 +28,7 @@ namespace Helper
 
                 //check if a resize is needed -- this is an extra precaution from outlook
                 //the photo is larger than the desired specs
-                if (originalHeight <= CONST_SIZE || originalWidth <= CONST_SIZE)//smaller than our conversion size we return the original file
+                if (originalHeight <= CONST_SIZE && originalWidth <= CONST_SIZE)//smaller than our conversion size we return the original file
                 {
                     original.Dispose();
 

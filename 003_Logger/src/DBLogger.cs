@@ -129,9 +129,12 @@ namespace Logger
                 else
                 {
                     string[] files = Directory.GetFiles(folderName, "tracelog_*");
+                    // Directory.GetFiles has no set order (on Linux it is the directory's); for
+                    // session ids of the form yyyyMMddHHmmss name order is age order.
+                    System.Array.Sort(files, System.StringComparer.Ordinal);
                     if (files.Length > keepFilesCount)
                     {
-                        // Files are deleted in the order Directory.GetFiles returns them.
+                        // The oldest files are deleted.
                         for (int index = 0; index < files.Length - keepFilesCount; ++index)
                         {
                             System.IO.File.Delete(files[index]);

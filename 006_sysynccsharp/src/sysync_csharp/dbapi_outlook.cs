@@ -178,7 +178,8 @@ namespace sysync_csharp
                     DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Got here - folder name is: " + oInBox.Name);
 
                     AddItemsToDictionaries(oItemsTemp);
-                    Marshal.ReleaseComObject(oInBox);
+                    if (Marshal.IsComObject(oInBox))
+                        Marshal.ReleaseComObject(oInBox);
                 }
                 catch (Exception e)
                 {
