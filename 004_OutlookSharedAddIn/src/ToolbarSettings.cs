@@ -76,9 +76,14 @@ namespace OutlookSharedAddIn
         private static DataTable ReadSettings()
         {
             DataSet ds = new DataSet();
-            // SettingsFilePath is read before dtSettings is checked again, so on first use with no
-            // file the getter above has already filled dtSettings.
-            ds.ReadXml(SettingsFilePath);
+            // On first use with no file, SettingsFilePath fills dtSettings with an empty table,
+            // which is kept, as there is no file to read.
+            string path = SettingsFilePath;
+            if (dtSettings != null)
+            {
+                return dtSettings;
+            }
+            ds.ReadXml(path);
             if (ds.Tables.Contains(SettingsTableName))
             {
                 return ds.Tables[SettingsTableName];

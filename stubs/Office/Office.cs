@@ -28,6 +28,24 @@ namespace Microsoft.Office.Core
         }
 
         public CommandBar this[string name] { get { return this.FirstOrDefault(b => b.Name == name); } }
+
+        /// <summary>The first control with the given Tag on any bar, popups included; Type, Id and Visible are not used.</summary>
+        public CommandBarControl FindControl(object Type, object Id, object Tag, object Visible)
+        {
+            return Find(this.SelectMany(b => b.Controls), (string)Tag);
+        }
+
+        private static CommandBarControl Find(IEnumerable<CommandBarControl> controls, string tag)
+        {
+            foreach (CommandBarControl control in controls)
+            {
+                CommandBarControl found = control.Tag == tag ? control
+                    : control is CommandBarPopup popup ? Find(popup.Controls, tag) : null;
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
     }
 
     public class CommandBar

@@ -22,12 +22,25 @@ namespace Microsoft.Office.Interop.Outlook
     public delegate void ItemsEvents_ItemChangeEventHandler(object Item);
     public delegate void ItemsEvents_ItemRemoveEventHandler();
 
-    public class Application
+    /// <summary>The application's events; Quit is reached through this interface, as in Outlook.</summary>
+    public interface ApplicationEvents_11_Event
+    {
+        event ApplicationEvents_11_QuitEventHandler Quit;
+    }
+
+    /// <summary>The explorer's events; Close is reached through this interface, as in Outlook.</summary>
+    public interface ExplorerEvents_10_Event
+    {
+        event ExplorerEvents_10_CloseEventHandler Close;
+    }
+
+    public class Application : ApplicationEvents_11_Event
     {
         private NameSpace nameSpace;
         private Explorer explorer;
+        private ApplicationEvents_11_QuitEventHandler quit;
 
-        public event ApplicationEvents_11_QuitEventHandler Quit_Event;
+        event ApplicationEvents_11_QuitEventHandler ApplicationEvents_11_Event.Quit { add { quit += value; } remove { quit -= value; } }
 
         public string Name { get { return "Outlook"; } }
 
@@ -48,20 +61,22 @@ namespace Microsoft.Office.Interop.Outlook
 
         public void Quit()
         {
-            Quit_Event?.Invoke();
+            quit?.Invoke();
         }
     }
 
     public class ApplicationClass : Application { }
 
-    public class Explorer
+    public class Explorer : ExplorerEvents_10_Event
     {
-        public event ExplorerEvents_10_CloseEventHandler Close_Event;
+        private ExplorerEvents_10_CloseEventHandler close;
+
+        event ExplorerEvents_10_CloseEventHandler ExplorerEvents_10_Event.Close { add { close += value; } remove { close -= value; } }
         public Microsoft.Office.Core.CommandBars CommandBars { get; } = new Microsoft.Office.Core.CommandBars();
 
         public void Close()
         {
-            Close_Event?.Invoke();
+            close?.Invoke();
         }
     }
 
