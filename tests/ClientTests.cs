@@ -79,7 +79,14 @@ public class ClientTests : IDisposable
         form.textServerURL.Text = url;
         form.textUser.Text = "ann";
         form.textPassword.Text = password;
+        SavePreferences();
+    }
+
+    private void SavePreferences()
+    {
+        form.tabs.SelectedTab = form.tabPreferences;
         form.buttonSavePreferences.PerformClick();
+        form.tabs.SelectedTab = form.tabStatus;
     }
 
     private static Outlook.ContactItem AddOutlookContact(string first, string last)
@@ -117,22 +124,27 @@ public class ClientTests : IDisposable
     [Fact]
     public void PreferencesAreKeptAndUsedByTheNextSync()
     {
-        StartServer();
+        TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var request = System.Threading.Tasks.Task.Run(() =>
+        {
+            using (TcpClient connection = proxy.AcceptTcpClient())
+                return new StreamReader(connection.GetStream()).ReadLine();
+        });
         OpenClient();
-        form.textProxyServer.Text = "proxy.invalid";
-        form.textProxyPort.Text = "3128";
-        form.buttonSavePreferences.PerformClick();
+        form.textServerURL.Text = "http://sync.quarazo.test/sync/";
+        form.textProxyServer.Text = "127.0.0.1";
+        form.textProxyPort.Text = ((IPEndPoint)proxy.LocalEndpoint).Port.ToString();
+        SavePreferences();
         form.Close();
 
+        // A restarted client reads them, and its sync goes through the proxy.
         form = new QuarazoSyncClient();
         form.Show();
-        Assert.Equal(url, form.textServerURL.Text);
-        Assert.Equal("3128", form.textProxyPort.Text);
-        Assert.Equal(url, uiapp.fServerURL);
-        Assert.Equal("proxy.invalid", Settings.ProxyServer);
-
-        // The proxy does not resolve, so the next sync can't reach the server through it.
+        Assert.Equal("127.0.0.1", form.textProxyServer.Text);
         SyncNow();
+        proxy.Stop();
+        Assert.Equal("POST http://sync.quarazo.test/sync/ HTTP/1.1", request.Result);
         Assert.Contains("could not be reached", form.LabelErrorsText);
     }
 

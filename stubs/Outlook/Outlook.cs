@@ -197,9 +197,9 @@ namespace Microsoft.Office.Interop.Outlook
             if (element != null)
                 foreach (XElement e in element.Elements())
                     fields[e.Name.LocalName] = e.Value;
+            IsNewInFile = element != null && !(fields.ContainsKey("EntryID") && fields.ContainsKey("LastModificationTime"));
             if (element != null && !fields.ContainsKey("LastModificationTime"))
                 Set(File.GetLastWriteTime(Items.FilePath).ToString("s"), "LastModificationTime");
-            IsNewInFile = element != null && !fields.ContainsKey("EntryID");
             if (!fields.ContainsKey("EntryID"))
                 fields["EntryID"] = "00000000" + Guid.NewGuid().ToString("N").ToUpperInvariant();
         }
