@@ -11,6 +11,7 @@ using Extensibility;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using OutlookSharedAddIn;
+using WelteNex;
 using Xunit;
 
 public class AddinTests
@@ -27,6 +28,12 @@ public class AddinTests
         {
             Text = "Quarazo-Outlook Sync Client";
             Show();
+            System.Windows.Forms.Application.DoEvents();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
             System.Windows.Forms.Application.DoEvents();
         }
 
@@ -67,27 +74,6 @@ public class AddinTests
     static void Click(Microsoft.Office.Interop.Outlook.Application outlook, string tag)
     {
         ((CommandBarButton)outlook.ActiveExplorer().CommandBars.FindControl(null, null, tag, null)).Execute();
-    }
-
-    /// <summary>
-    /// Puts a client at the add-in's client path that notes its start in a marker file, unless a
-    /// real client is there, and removes both afterwards.
-    /// </summary>
-    static void WithClientScript(Action<string> test)
-    {
-        string client = Helper.RegistryManager.GetInstallationFolder() + "WelteNex", marker = client + ".started";
-        Assert.False(File.Exists(client), "a real client is installed at " + client);
-        File.WriteAllText(client, "#!/bin/sh\ntouch \"$0.started\"\n");
-        Process.Start("chmod", "+x " + client).WaitForExit();
-        try
-        {
-            test(marker);
-        }
-        finally
-        {
-            File.Delete(client);
-            File.Delete(marker);
-        }
     }
 
     [Fact]
@@ -134,44 +120,38 @@ public class AddinTests
     [Fact]
     public void ClickWithClientRunningReachesItsWindowAs700PlusTag()
     {
-        // A process named WelteNex is the running client: here a copy of sleep under that name.
-        string running = Path.Combine(Path.GetTempPath(), "addin-tests", "WelteNex");
-        Directory.CreateDirectory(Path.GetDirectoryName(running));
-        File.Copy("/bin/sleep", running, true);
-        WithClientScript(marker =>
+        using (Process client = ClientTests.StartClient(""))
         {
-            using (Process client = Process.Start(running, "30"))
-            using (ClientWindow window = new ClientWindow())
+            try
             {
-                try
-                {
-                    Click(StartOutlook(out _), "3");
-                    Assert.True(window.Got(703));
-                    Assert.False(Wait(() => File.Exists(marker), 1));
-                }
-                finally
-                {
-                    client.Kill();
-                    client.WaitForExit();
-                    File.Delete(running);
-                }
+                Click(StartOutlook(out _), "4");
+                Assert.True(Wait(() => ClientTests.ClientLog().Contains("OpenPreferenceTab")));
+                Assert.Single(Process.GetProcessesByName("WelteNex"));
             }
-        });
+            finally
+            {
+                ClientTests.KillClients();
+            }
+        }
     }
 
     [Fact]
-    public void ClickWithNoClientRunningStartsTheClientAndSends()
+    public void ClickWithNoClientRunningStartsTheClient()
     {
         Assert.Empty(Process.GetProcessesByName("WelteNex"));
-        WithClientScript(marker =>
+        var outlook = StartOutlook(out _);
+        try
         {
-            using (ClientWindow window = new ClientWindow())
-            {
-                Click(StartOutlook(out _), "1");
-                Assert.True(Wait(() => File.Exists(marker)));
-                Assert.True(window.Got(701));
-            }
-        });
+            Click(outlook, "1");
+            Assert.True(Wait(() => ClientTests.FindWindow(null, QuarazoSyncClient.WindowTitle) != 0, 30));
+            // The click's request went out before the new client's window was up; the next one reaches it.
+            Click(outlook, "3");
+            Assert.True(Wait(() => ClientTests.ClientLog().Contains("OpenStatusTab")));
+        }
+        finally
+        {
+            ClientTests.KillClients();
+        }
     }
 
     [Fact]

@@ -43,9 +43,57 @@ public class ClientTests : IDisposable
     {
         if (form != null && !form.IsDisposed)
             form.Close();
+        KillClients();
         if (server != null && !server.HasExited)
             server.Kill();
         Directory.Delete(serverFolder, true);
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    internal static extern int FindWindow(string lpClassName, string lpWindowName);
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern int SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+    /// <summary>
+    /// Starts the client as a person does, bin/WelteNex, and waits for its window.
+    /// </summary>
+    internal static Process StartClient(string arguments)
+    {
+        Process client = Start("WelteNex", arguments);
+        Pump(() => FindWindow(null, QuarazoSyncClient.WindowTitle) != 0, 30);
+        return client;
+    }
+
+    internal static void KillClients()
+    {
+        foreach (int id in Process.GetProcessesByName("WelteNex").Concat(Commands("WelteNex.exe").Select(c => c.Item1)).Select(p => p.Id).Distinct())
+            try
+            {
+                Process.GetProcessById(id).Kill();
+            }
+            catch (ArgumentException) { }
+        Pump(() => Process.GetProcessesByName("WelteNex").Length == 0, 5);
+    }
+
+    /// <summary>
+    /// The running processes whose command line holds the given text, with that command line.
+    /// </summary>
+    private static Tuple<Process, string>[] Commands(string text)
+    {
+        return Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(pid => pid.All(char.IsDigit))
+            .Select(pid => { try { return Tuple.Create(pid, File.ReadAllText("/proc/" + pid + "/cmdline").Replace('\0', ' ')); } catch (IOException) { return null; } })
+            .Where(c => c != null && c.Item2.Contains(text)).Select(c => Tuple.Create(Process.GetProcessById(int.Parse(c.Item1)), c.Item2)).ToArray();
+    }
+
+    /// <summary>
+    /// The newest log of a client window.
+    /// </summary>
+    internal static string ClientLog()
+    {
+        string log = Directory.GetFiles(Path.Combine(AppData, "Quarazo", "Logs"), "log_sync_client_*").OrderBy(File.GetLastWriteTime).Last();
+        using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            return reader.ReadToEnd();
     }
 
     internal static Process Start(string file, string arguments)
@@ -229,5 +277,68 @@ public class ClientTests : IDisposable
         form.linkViewErrorLog.GetType().GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
             .Invoke(form.linkViewErrorLog, new object[] { new LinkLabelLinkClickedEventArgs(form.linkViewErrorLog.Links[0]) });
         Assert.Contains("Bea Broken: ", form.errorLog.Text);
+    }
+
+    [Fact]
+    public void AddinRequestsReachTheWindowsHandler()
+    {
+        StartServer();
+        OpenClient();
+        IntPtr window = (IntPtr)FindWindow(null, QuarazoSyncClient.WindowTitle);
+        Func<OutlookAddinRequestOptions, Func<bool>, bool> send = (request, done) =>
+        {
+            SendMessage(window, QuarazoSyncClient.AddinMessageBase + (int)request, IntPtr.Zero, IntPtr.Zero);
+            Pump(done, 20);
+            return done();
+        };
+
+        form.Hide();
+        Assert.True(send(OutlookAddinRequestOptions.Default, () => form.Visible));
+        Assert.True(send(OutlookAddinRequestOptions.OpenPreferenceTab, () => form.tabs.SelectedTab == form.tabPreferences));
+        Assert.True(send(OutlookAddinRequestOptions.OpenStatusTab, () => form.tabs.SelectedTab == form.tabStatus));
+        Assert.True(send(OutlookAddinRequestOptions.Sync, () => SyncInfo.LastSyncTime.HasValue));
+        AddOutlookContact("Olga", "Outlook");
+        Assert.True(send(OutlookAddinRequestOptions.ContactUpdated, () => Directory.GetFiles(serverFolder, "*.txt").Length == 1));
+        Assert.True(send(OutlookAddinRequestOptions.GoToWebsite, () => ClientLog().Contains("GoToWebsite")));
+        Assert.True(send(OutlookAddinRequestOptions.ShutdownApplication, () => form.IsDisposed));
+    }
+
+    [Fact]
+    public void StartArgumentTrueSyncsAtOnce()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        Settings.Load();
+        Settings.ServerURL = url;
+        Settings.User = "ann";
+        Settings.Password = "secret";
+        Settings.Save();
+        StartClient("TRUE");
+        Pump(() => Directory.GetFiles(serverFolder, "*.txt").Length == 1, 30);
+        Assert.Single(Directory.GetFiles(serverFolder, "*.txt"));
+    }
+
+    [Fact]
+    public void OutlookClosedDuringASyncRestartsTheClientToSyncAgain()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        OpenClient();
+        ClickDuringSync(form.buttonSyncNow, () => GeneralHelper.SharedGeneralHelper().SendCancelSignal());
+        Assert.Contains("Outlook was closed", form.LabelCurrentActionText);
+        // AppRestarter waits a second, then starts the client again, which syncs at once.
+        Pump(() => Commands("WelteNex.exe True outlookclosed").Length > 0, 30);
+        Assert.NotEmpty(Commands("WelteNex.exe True outlookclosed"));
+    }
+
+    [Fact]
+    public void AppRestarterKillsTheRunningClientAndStartsItAgain()
+    {
+        Process client = StartClient("");
+        // Run as the client runs it, under the client's runtime copy, so that the new client is again named WelteNex.
+        Start("runtime/WelteNex", "\"" + Path.Combine(Bin, "AppRestarter.exe") + "\" true x").WaitForExit();
+        Assert.True(client.HasExited);
+        Pump(() => Commands("WelteNex.exe True x").Length > 0);
+        Assert.Equal("WelteNex", Commands("WelteNex.exe True x").Single().Item1.ProcessName);
     }
 }
