@@ -170,7 +170,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void PreferencesAreKeptAndUsedByTheNextSync()
+    public async System.Threading.Tasks.Task PreferencesAreKeptAndUsedByTheNextSync()
     {
         TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
         proxy.Start();
@@ -192,8 +192,8 @@ public class ClientTests : IDisposable
         Assert.Equal("127.0.0.1", form.textProxyServer.Text);
         SyncNow();
         proxy.Stop();
-        Assert.Equal("POST http://sync.quarazo.test/sync/ HTTP/1.1", request.Result);
         Assert.Contains("could not be reached", form.LabelErrorsText);
+        Assert.Equal("POST http://sync.quarazo.test/sync/ HTTP/1.1", await request);
     }
 
     [Fact]

@@ -227,6 +227,7 @@ namespace WelteNex
         private void ShowResult(ushort err, int commandStep)
         {
             ShowIdle();
+            LabelSyncStatusText = "";
             if (commandStep == (int)ERRORS.SCAL_DATAIMPACT_RETRYSESSION)
             {
                 LabelCurrentActionText = "Outlook was closed: the client restarts and syncs again.";
