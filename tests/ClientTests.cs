@@ -265,6 +265,20 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
+    public void CancelAfterAPauseDropsTheSuspendedSession()
+    {
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        OpenClient();
+        ClickDuringSync(form.buttonSyncNow, () => form.buttonPause.PerformClick());
+        form.buttonCancel.PerformClick();
+        Assert.Equal("Sync cancelled.", form.LabelCurrentActionText);
+        Assert.False(form.ButtonResumeVisibility);
+        SyncNow();
+        Assert.Equal("Sync done.", form.LabelCurrentActionText);
+    }
+
+    [Fact]
     public void TheErrorLogListsAContactThatFailed()
     {
         StartServer();

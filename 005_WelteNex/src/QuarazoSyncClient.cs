@@ -22,6 +22,7 @@ namespace WelteNex
 
         private readonly LoggerObject logger = new LoggerObject("sync_client");
         private bool syncRunning = false;
+        private bool closeAfterSync = false;
 
         internal readonly TabControl tabs = new TabControl { Dock = DockStyle.Fill };
         internal readonly TabPage tabStatus = new TabPage("Status");
@@ -221,7 +222,10 @@ namespace WelteNex
             if (!uiapp.syncWasPaused)
                 uiapp.CloseEngine();
             syncRunning = false;
-            ShowResult(err, commandStep);
+            if (closeAfterSync)
+                Close();
+            else
+                ShowResult(err, commandStep);
         }
 
         private void ShowResult(ushort err, int commandStep)
@@ -353,7 +357,11 @@ namespace WelteNex
                 case OutlookAddinRequestOptions.ShutdownApplication:
                     if (GeneralHelper.OutlookStartedByOurApplication)
                         OutlookInstance.CloseOutlookInstance();
-                    Close();
+                    // A running sync is cancelled first; the window closes when it has ended.
+                    if (syncRunning)
+                        uiapp.cancellationPending = closeAfterSync = true;
+                    else
+                        Close();
                     break;
             }
         }
