@@ -1,6 +1,7 @@
-// Stand-in for Outlook's add-in side: the Office command bars (Microsoft.Office.Core). Outlook, the host program, cannot run here, so this plain
-// stand-in holds only the members that the add-in and its host example call. A toolbar is only
-// data; a button can be clicked through Execute, which raises Click.
+// Stand-in for Outlook's add-in side: the Office command bars (Microsoft.Office.Core). Outlook,
+// the host program, cannot run here, so this plain stand-in holds only the members that the
+// add-in and its host example call. A toolbar is only data; a button can be clicked through
+// Execute, which raises Click.
 using System.Collections.Generic;
 using System.Linq;
 
