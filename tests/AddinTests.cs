@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Extensibility;
 using Microsoft.Office.Core;
@@ -46,16 +45,8 @@ public class AddinTests
 
         public bool Got(int msg, int times = 1)
         {
-            return Wait(() => received.Count(m => m == msg) >= times);
+            return ClientTests.Pump(() => received.Count(m => m == msg) >= times, 5);
         }
-    }
-
-    /// <summary>Runs the message loop until done or a few seconds have passed.</summary>
-    static bool Wait(Func<bool> done, int seconds = 5)
-    {
-        for (DateTime end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end; Thread.Sleep(20))
-            System.Windows.Forms.Application.DoEvents();
-        return done();
     }
 
     /// <summary>Does Outlook's start: a new application with the add-in connected.</summary>
@@ -125,7 +116,7 @@ public class AddinTests
             try
             {
                 Click(StartOutlook(out _), "4");
-                Assert.True(Wait(() => ClientTests.ClientLog().Contains("OpenPreferenceTab")));
+                Assert.True(ClientTests.Pump(() => ClientTests.ClientLog().Contains("OpenPreferenceTab"), 5));
                 Assert.Single(Process.GetProcessesByName("WelteNex"));
             }
             finally
@@ -143,10 +134,10 @@ public class AddinTests
         try
         {
             Click(outlook, "1");
-            Assert.True(Wait(() => ClientTests.FindWindow(null, QuarazoSyncClient.WindowTitle) != 0, 30));
+            Assert.True(ClientTests.Pump(() => ClientTests.FindWindow(null, QuarazoSyncClient.WindowTitle) != 0, 30));
             // The click's request went out before the new client's window was up; the next one reaches it.
             Click(outlook, "3");
-            Assert.True(Wait(() => ClientTests.ClientLog().Contains("OpenStatusTab")));
+            Assert.True(ClientTests.Pump(() => ClientTests.ClientLog().Contains("OpenStatusTab"), 5));
         }
         finally
         {

@@ -101,7 +101,10 @@ public class ClientTests : IDisposable
         return Process.Start(new ProcessStartInfo(Path.Combine(Bin, file), arguments) { UseShellExecute = false, RedirectStandardOutput = true });
     }
 
-    internal static void Pump(Func<bool> done, int seconds = 20)
+    /// <summary>
+    /// Runs the message loop until done or the seconds have passed; tells whether it is done.
+    /// </summary>
+    internal static bool Pump(Func<bool> done, int seconds = 20)
     {
         DateTime end = DateTime.Now.AddSeconds(seconds);
         while (!done() && DateTime.Now < end)
@@ -109,6 +112,7 @@ public class ClientTests : IDisposable
             Application.DoEvents();
             Thread.Sleep(20);
         }
+        return done();
     }
 
     private void StartServer(string password = "secret")
@@ -302,8 +306,7 @@ public class ClientTests : IDisposable
         Func<OutlookAddinRequestOptions, Func<bool>, bool> send = (request, done) =>
         {
             SendMessage(window, QuarazoSyncClient.AddinMessageBase + (int)request, IntPtr.Zero, IntPtr.Zero);
-            Pump(done, 20);
-            return done();
+            return Pump(done, 20);
         };
 
         form.Hide();

@@ -2,7 +2,6 @@ namespace sysync_csharp
 {
     using System;
     using System.Collections.Generic;
-    using System.Runtime.InteropServices;
 
     /// <summary>
     /// A context's link to the engine: its callback struct and its name; the debug text goes to
@@ -13,9 +12,9 @@ namespace sysync_csharp
         public SDK_Interface_Struct fCB;
         public string fName;
 
-        private T Func<T>(IntPtr function) where T : class
+        private static T Func<T>(IntPtr function) where T : class
         {
-            return function == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(function, typeof(T)) as T;
+            return function == IntPtr.Zero ? null : uiapp_calls.Func<T>(function);
         }
 
         public void DebugDB(string method, string text)

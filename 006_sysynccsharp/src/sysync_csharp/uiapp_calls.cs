@@ -34,7 +34,7 @@ namespace sysync_csharp
     {
         public SDK_Interface_Struct fCB;
 
-        private static T Func<T>(IntPtr function) where T : class
+        internal static T Func<T>(IntPtr function) where T : class
         {
             return Marshal.GetDelegateForFunctionPointer(function, typeof(T)) as T;
         }
