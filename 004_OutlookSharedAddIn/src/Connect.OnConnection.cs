@@ -1,4 +1,3 @@
-using System;
 using System.Drawing;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;

@@ -75,7 +75,6 @@ namespace Microsoft.Office.Core
     {
         public string Caption { get; set; }
         public string Tag { get; set; }
-        public bool Visible { get; set; } = true;
     }
 
     public class CommandBarButton : CommandBarControl
