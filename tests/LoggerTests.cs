@@ -33,7 +33,7 @@ public class LoggerTests
         logger.CloseLog();
 
         string name = Path.GetFileName(saved);
-        Assert.Matches(@"^log_savetest_\d{8}_\d{6}\.log$", name);
+        Assert.Matches(@"^log_savetest_\d{8}_\d{6}_\d{3}\.log$", name);
         string log = File.ReadAllText(Path.Combine(AppData, "Quarazo", "Logs", name));
         Assert.Contains("]: Test >>> a line", log);
         Assert.EndsWith("----closing log----" + Environment.NewLine, log);

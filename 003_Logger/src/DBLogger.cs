@@ -26,8 +26,9 @@ namespace Logger
                 return true;
             }
 
-            //Open database connection
-            con = new SqlConnection("server=dbserver.example\\sql2008;database=TestDB;uid=sa;pwd=<password>");
+            //Open database connection; its connection string, credentials included, is the
+            // connectionStrings entry "DBLogger" of the program's configuration file.
+            con = new SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["DBLogger"]?.ConnectionString);
 
             try
             {

@@ -18,10 +18,9 @@ namespace Logger
         {
             try
             {
-                // Names have one-second resolution, for example "log_yyyyMMdd_HHmmss.log"; two
-                // loggers created in the same second share a file, and the second CreateText
-                // overwrites the first.
-                outputFileName = "log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
+                // Names have millisecond resolution, for example "log_yyyyMMdd_HHmmss_fff.log", so
+                // that two loggers created in the same second each get a file of their own.
+                outputFileName = "log_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log";
 
                 var destPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 this.pathToOutputFile = Path.Combine(destPath, "Quarazo\\Logs");
@@ -48,7 +47,7 @@ namespace Logger
         {
             try
             {
-                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
+                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log";
 
                 var destPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 this.pathToOutputFile = Path.Combine(destPath, "Quarazo\\Logs");
@@ -77,7 +76,7 @@ namespace Logger
             {
                 // Uses outsideFolder as given; the outside flag and destPath do not affect the
                 // path.
-                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
+                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log";
 
                 var destPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 this.pathToOutputFile = outsideFolder;
@@ -104,7 +103,7 @@ namespace Logger
         {
             try
             {
-                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
+                this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log";
 
                 var destPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 // folder becomes a subfolder of the Logs folder, and pruning applies only inside
