@@ -104,8 +104,8 @@ namespace Helper
 
         #region PRIVATE METHODS
         /// <summary>
-        /// Takes a process handle, despite the parameter name. The returned SID points into a
-        /// buffer that ProcessTokenToSid has already freed.
+        /// Takes a process handle, despite the parameter name. The returned SID is a copy that the
+        /// caller frees with Marshal.FreeHGlobal.
         /// </summary>
         public static Boolean DumpUserInfo(IntPtr pToken, out IntPtr SID)
         {
@@ -156,7 +156,11 @@ namespace Helper
                 if (result)
                 {
                     tokUser = (TOKEN_USER)Marshal.PtrToStructure(tu, typeof(TOKEN_USER));
-                    SID = tokUser.User.Sid;
+                    // The SID lies inside tu, which is freed below, so a copy of it is handed out.
+                    byte[] sid = new byte[new SecurityIdentifier(tokUser.User.Sid).BinaryLength];
+                    Marshal.Copy(tokUser.User.Sid, sid, 0, sid.Length);
+                    SID = Marshal.AllocHGlobal(sid.Length);
+                    Marshal.Copy(sid, 0, SID, sid.Length);
                 }
 
                 return result;
@@ -183,14 +187,16 @@ namespace Helper
 
             try
             {
-                Process process = Process.GetProcessById(PID);
-
-                if (DumpUserInfo(process.Handle, out pSID))
+                using (Process process = Process.GetProcessById(PID))
                 {
-                    ConvertSidToStringSid(pSID, ref SID);
-                }
+                    if (DumpUserInfo(process.Handle, out pSID))
+                    {
+                        ConvertSidToStringSid(pSID, ref SID);
+                        Marshal.FreeHGlobal(pSID);
+                    }
 
-                return process.ProcessName;
+                    return process.ProcessName;
+                }
             }
             catch
             {
