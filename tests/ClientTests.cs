@@ -21,7 +21,7 @@ public class ClientTests : IDisposable
     internal static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
     private static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     private readonly string serverFolder = Path.Combine(Path.GetTempPath(), "server_" + Guid.NewGuid().ToString("N"));
-    private readonly string url;
+    private string url;
     private Process server;
     internal QuarazoSyncClient form;
 
@@ -227,6 +227,18 @@ public class ClientTests : IDisposable
         SyncNow();
         Assert.Equal("Added: 0, Updated: 1, Deleted: 1", form.LabelOtherInformationText);
         Assert.Equal("Changed", OutlookContacts().Single().LastName);
+    }
+
+    [Fact]
+    public void AServerURLWithLettersOfTwoBytesOver80BytesLongIsUsed()
+    {
+        url += "grüße/kontakte-der-ganzen-familie-und-freunde/adressbuch/";
+        StartServer();
+        AddOutlookContact("Olga", "Outlook");
+        OpenClient();
+        SyncNow();
+        Assert.Equal("Sync done.", form.LabelCurrentActionText);
+        Assert.Single(Directory.GetFiles(serverFolder, "*.txt"));
     }
 
     [Fact]

@@ -223,9 +223,9 @@ namespace WelteNex
       }
       if (err==LOCERR_OK) {
         System.Text.UTF8Encoding utf8Decoder = new System.Text.UTF8Encoding();
-        // The engine does not give a terminated string, so the decoded text is cut to the actSize
-        // it reports.
-        aText = utf8Decoder.GetString(Buffer).Substring(0,(int)actSize);
+        // The engine does not give a terminated string, so only the actSize bytes it reports are
+        // decoded.
+        aText = utf8Decoder.GetString(Buffer, 0, (int)actSize);
       }
       if (dbg) WriteLog("GET "+aValName+"="+sysync_csharp.SDK_util.Apo(aText));
       return err;
@@ -543,7 +543,7 @@ namespace WelteNex
                               // profile is written.
                               if (theError == 0 && profileKeyForThisProfile != 0)
                               {
-                                  byte TMP_UI_APP_CONNECTION_ENCODE = 2;
+                                  byte TMP_UI_APP_CONNECTION_ENCODE = 1; // WBXML
                                   if (fUseXML) { TMP_UI_APP_CONNECTION_ENCODE = 2; } // XML
                                   uiapp.SetInt8(profileKeyForThisProfile, "encoding", TMP_UI_APP_CONNECTION_ENCODE);
                                   uiapp.SetStr(profileKeyForThisProfile, "serverURI", fServerURL);
@@ -624,11 +624,13 @@ namespace WelteNex
               // A handle of 0 means it was never opened.
               if (keyForThisProfile != 0) u.CloseKey(keyForThisProfile);
               if (profilesKey != 0) u.CloseKey(profilesKey);
+              loggerConnectEngine.CloseLog();
               return err;
           }
           catch (System.Exception e)
           {
               loggerConnectEngine.WriteLog(MethodBase.GetCurrentMethod().Name, "Exception: " + e.ToString());
+              loggerConnectEngine.CloseLog();
               // 20999 is the general code for any exception. GetPostResponse uses the same value.
               return 20999;
           }
@@ -692,8 +694,8 @@ namespace WelteNex
           // This logs fSyncSize bytes, which ReadSyncMLBuffer set for this message just before
           // DoPost.
           if (fWriteLog) WriteMsg("snd", sentCounter);
-          // Exceptions below are only logged. The return value comes from the key reads, not from
-          // the post.
+          // A failed post is logged and returns CONNECTION_ERROR_SENDING; otherwise the return
+          // value comes from the key reads.
           try
           {
               // Without this, the body is held back until the server answers a 100-continue
@@ -715,18 +717,22 @@ namespace WelteNex
                   request.Proxy.Credentials = new NetworkCredential(Settings.ProxyUser, Settings.ProxyPassword);
               }
               // now direct write buffer as post body
-              Stream requestStream = request.GetRequestStream();
-              // Only the first fSyncSize bytes of the shared buffer belong to the current message.
-              requestStream.Write(fSyncBuffer, 0, (int)lnSize);
-              requestStream.Close();
+              using (Stream requestStream = request.GetRequestStream())
+              {
+                  // Only the first fSyncSize bytes of the shared buffer belong to the current
+                  // message.
+                  requestStream.Write(fSyncBuffer, 0, (int)lnSize);
+              }
           }
           catch (System.IO.IOException e)
           {
               DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "IOException triggered: " + e.ToString());
+              err = CONNECTION_ERROR_SENDING;
           }
           catch (System.Exception e)
           {
               DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "General exception triggered: " + e.ToString());
+              err = CONNECTION_ERROR_SENDING;
           }
           return err;
       }
@@ -785,6 +791,8 @@ namespace WelteNex
           catch (System.Exception e) // Exception or web-exception
           {
               DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Something happened: " + e.ToString());
+              // Closing the response closes its stream too and frees the connection.
+              if (response != null) response.Close();
               return 20999;
           }
       }
@@ -1003,14 +1011,14 @@ namespace WelteNex
                       // set new command
                       if (err != 0)
                       {
-                          // Only 20043 is handled here. It sets commandStep so the caller can tell
-                          // a failed receive apart from other errors.
+                          // Any failure ends the session as a failed receive. 20043 also sets
+                          // commandStep so the caller can tell it apart from other errors.
+                          stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_TRANSPFAIL;
                           if (err == 20043)
                           {
-                          stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_TRANSPFAIL;
                               commandStep = 20043;
-                          opRetCode = uiapp.CONNECTION_ERROR_RECEIVING;
                           }
+                          opRetCode = uiapp.CONNECTION_ERROR_RECEIVING;
                       }
                       else
                       {
