@@ -81,9 +81,9 @@ namespace AppRestarter
         }
 
         /// <summary>
-        /// Kills Quarazo Sync Client.
+        /// Kills Quarazo Sync Client. Tells whether that went without an exception.
         /// </summary>
-        static void KillQuarazo()
+        static bool KillQuarazo()
         {
             try
             {
@@ -93,13 +93,19 @@ namespace AppRestarter
                 // Only kill when it is really running...
                 if (appExists == true)
                 {
-                    // Only the first matching process is killed. If several instances run, the
-                    // rest keep running.
-                    Process t = Process.GetProcessesByName("WelteNex")[0];
-
-                    // Process should not be null.
-                    if (t != null)
-                        t.Kill();
+                    // Every client of this Windows session is killed and waited for, so that the
+                    // new one starts alone. Clients of other sessions are left, as the add-in does,
+                    // and so is this program when it runs under the client's name.
+                    Process current = Process.GetCurrentProcess();
+                    foreach (Process t in Process.GetProcessesByName("WelteNex"))
+                    {
+                        // Process should not be null.
+                        if (t != null && t.Id != current.Id && t.SessionId == current.SessionId)
+                        {
+                            t.Kill();
+                            t.WaitForExit();
+                        }
+                    }
                 }
                 else
                 {
@@ -107,6 +113,7 @@ namespace AppRestarter
                     
                     System.Console.WriteLine("Quarazo Process won't be killed as it is not running.");
                 }
+                return true;
             }
             catch (Exception ex)
             {
@@ -114,6 +121,7 @@ namespace AppRestarter
                 logger.WriteLog(MethodInfo.GetCurrentMethod().Name, "Quarazo Client could not be killed. Exception: " + ex.ToString());
 
                 System.Console.WriteLine("Quarazo Client could not be killed. Exception: " + ex.ToString());
+                return false;
             }
         }
 
@@ -122,15 +130,15 @@ namespace AppRestarter
         /// </summary>
         static bool MakeSureQuarazoIsDead()
         {
-            // KillQuarazo catches its own exceptions and does not report a result. The result is
-            // true even when nothing was killed or Kill threw.
-            KillQuarazo();
+            // KillQuarazo catches its own exceptions. The result is true when nothing was running
+            // or every client was killed, false when Kill threw.
+            bool killed = KillQuarazo();
 
-            System.Console.WriteLine(">>> OK: Quarazo Sync Client is not running anymore");
+            if (killed)
+                System.Console.WriteLine(">>> OK: Quarazo Sync Client is not running anymore");
 
-            // Because this always returns true, the manual-restart branch in Main is never
-            // reached.
-            return true;
+            // A false result leads Main to its manual-restart message.
+            return killed;
         }
 
         /// <summary>
