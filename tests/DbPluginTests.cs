@@ -146,10 +146,12 @@ public class DbPluginTests : IDisposable
         Open();
         ItemIDType id = new ItemIDType { item = "A1" }, updID = new ItemIDType();
         plugin.StartDataWrite(store);
-        Assert.Equal(0, plugin.UpdateItem(store, "0:\r\n1:10\r\n2:Anna\r\n3:Lund\r\n12[0]:+49 89 4\r\n13[0]:16777216\r\n40:Note\r\n", ref id, ref updID));
+        Assert.Equal(0, plugin.UpdateItem(store, "0:\r\n1:10\r\n2:Anna\r\n3:Lund\r\n12[0]:+49 89 4\r\n13[0]:16777216\r\n35:anna@lund.example\r\n40:Note\r\n", ref id, ref updID));
         Assert.Equal("A1", updID.item);
         ContactItem c = Saved("A1");
         Assert.Equal("Anna Lund", c.FullName);
+        // The item has no field 5: the "5:" inside "35:" is not taken for it.
+        Assert.Equal("anna@lund.example", c.Email1Address + c.Title);
         Assert.Equal("+49 89 4", c.BusinessTelephoneNumber);
         Assert.Equal("", c.MobileTelephoneNumber + c.HomeTelephoneNumber + c.Categories);
         Assert.Equal("Note", c.Body);

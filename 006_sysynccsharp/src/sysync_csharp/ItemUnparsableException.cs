@@ -22,7 +22,7 @@ namespace sysync_csharp
 
         /// <summary>
         /// 'new' hides Exception.Message, so code holding this object as an Exception reads the
-        /// base text, which the parameterless constructor leaves at the framework default.
+        /// base text, which every constructor sets to the same text.
         /// </summary>
         public new string Message
         {
@@ -31,6 +31,7 @@ namespace sysync_csharp
         }
 
         public ItemUnparsableException()
+            : base("The item could not be parsed")
         {
             this.Message = "The item could not be parsed";
         }

@@ -123,7 +123,7 @@ namespace sysync_csharp
 
 	    public static string ItemIDInfo(ref ItemIDType aID)
         {
-            return ItemIDInfo(ref aID, "");
+            return ItemIDInfo(ref aID, null);
         }
 
         /// <summary>

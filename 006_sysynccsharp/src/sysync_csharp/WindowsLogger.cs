@@ -15,9 +15,11 @@ namespace sysync_csharp
 			if (!System.Diagnostics.EventLog.SourceExists(sSource))
 				System.Diagnostics.EventLog.CreateEventSource(sSource, sLog);
 			
-			System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
-			eventLog.Source = sSource;
-			eventLog.WriteEntry("A message was thrown by the Quarazo Outlook Sync Client: " + message);
+			using (System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog())
+			{
+				eventLog.Source = sSource;
+				eventLog.WriteEntry("A message was thrown by the Quarazo Outlook Sync Client: " + message);
+			}
 		}
 	}
 }

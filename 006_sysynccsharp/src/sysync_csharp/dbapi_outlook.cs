@@ -11,6 +11,8 @@ namespace sysync_csharp
     using System.Reflection;
     using System.Runtime.InteropServices;
     using System.Text;
+    // Outlook's interop has a type named Exception too; Exception here is always System's.
+    using Exception = System.Exception;
 
     [ClassInterface(ClassInterfaceType.None), Guid("6ef34423-677d-49df-b125-1c0100f39ec8"), ProgId("SyncMLOutlookDBPlugin")]
     public class dbapi_outlook : dbapi_csharp
@@ -297,6 +299,7 @@ namespace sysync_csharp
             try
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Entered");
+                sharedGeneralHelper.OutlookClosedEvent -= sharedGeneralHelper_OutlookClosedEvent;
                 DBLogger.CloseConnection();
                 oNmSpc.Logoff();
                 mc.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
@@ -692,11 +695,13 @@ namespace sysync_csharp
                     ContactItem contact = contactsIdsList[(int)ctx.fNthItem];
 
                     aItemData = CreateItemDataFromContactItem(contact);
+                    // The index moves on first, so that after a contact that fails to convert the
+                    // next call reads the next one.
+                    ctx.fNthItem++;
                     if (aItemData == null)
                     {
                         return LOCERR_NOCONTENT;
                     }
-                    ctx.fNthItem++;
                     if (!string.IsNullOrEmpty(aItemData))
                     {
                         if (STime < contact.LastModificationTime)
@@ -722,6 +727,7 @@ namespace sysync_csharp
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", "Exception: " + e.ToString());
                 aItemData = string.Empty;
                 aStatus = 0;
+                return 20999;
             }
 
             return 0x0000;
@@ -775,6 +781,7 @@ namespace sysync_csharp
                     errorString = "General Exception Received: " + dmallex.Message;
                     SyncInfo.processingErrors.Add(new ContactConversionExtractionError("", errorString, "", ""));
                     DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, errorString);
+                    errorOccured = false;
                 }
 
                 if (!errorOccured)
@@ -1219,6 +1226,8 @@ namespace sysync_csharp
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", e.ToString());
                 aItemData = string.Empty;
+                // An id that is not in the cache is not found; any other failure is an error.
+                return e is KeyNotFoundException ? (ushort)404 : (ushort)20999;
             }
 
             return 0x0000;
@@ -1278,7 +1287,15 @@ namespace sysync_csharp
 
                 if (errorOccured)
                 {
-                    aContactItem.Attachments[1].SaveAsFile(strImagePath);
+                    // The picture is the attachment named ContactPicture.jpg, not always the first.
+                    for (int i = 1; i <= aContactItem.Attachments.Count; i++)
+                    {
+                        if (aContactItem.Attachments[i].DisplayName == "ContactPicture.jpg")
+                        {
+                            aContactItem.Attachments[i].SaveAsFile(strImagePath);
+                            break;
+                        }
+                    }
                 }
                 else
                 {
@@ -1467,7 +1484,9 @@ namespace sysync_csharp
         {
             try
             {
-                int currentIndex = aItemData.IndexOf(index + ":");
+                // The key counts only at the start of a line, so that "5:" is not found in
+                // "35:a@b.example" or inside a value.
+                int currentIndex = aItemData.Insert(0, "\r\n").IndexOf("\r\n" + index + ":");
                 int endIndex = -1;
                 if (currentIndex < 0)
                 {
@@ -1940,9 +1959,10 @@ namespace sysync_csharp
                 if (contactsIdsDictionary.ContainsKey(itemID))
                 {
                     ContactItem current = contactsIdsDictionary[itemID];
-                    contactsIdsDictionary.Remove(current.EntryID);
-                    contactsIdsList.Remove(current);
+                    // The contact leaves the cache only once Outlook has deleted it.
                     current.Delete();
+                    contactsIdsDictionary.Remove(itemID);
+                    contactsIdsList.Remove(current);
                 }
 
                 ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, SDK_util.ItemIDInfo(ref aID, "aID"));
@@ -1950,6 +1970,7 @@ namespace sysync_csharp
             catch (Exception e)
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", e.ToString());
+                return 510;
             }
             return 0x0000;
         }
@@ -2025,6 +2046,7 @@ namespace sysync_csharp
                     catch (Exception e)
                     {
                         DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Problem when saving the contact: " + e.ToString());
+                        return 510;
                     }
                 }
 
@@ -2094,16 +2116,20 @@ namespace sysync_csharp
             aContactItem.Item = contact;
             try
             {
+                // The picture is the attachment named ContactPicture.jpg, not always the first.
+                int picture = 1;
+                while (picture < aContactItem.Attachments.Count && aContactItem.Attachments[picture].DisplayName != "ContactPicture.jpg")
+                    picture++;
                 string strFolderPath = userFolder + "\\tempImg\\";
-                string strImagePath = strFolderPath + aContactItem.Attachments[1].FileName;
+                string strImagePath = strFolderPath + aContactItem.Attachments[picture].FileName;
                 if (!Directory.Exists(strFolderPath))
                 {
                     // Create the folder where we'll be saving the temporary image
                     Directory.CreateDirectory(strFolderPath);
                 }
 
-                aContactItem.Attachments[1].SaveAsFile(strImagePath);
-                string rezPath = PhotoResizer.resizeImage(strImagePath, aContactItem.Attachments[1].FileName);
+                aContactItem.Attachments[picture].SaveAsFile(strImagePath);
+                string rezPath = PhotoResizer.resizeImage(strImagePath, aContactItem.Attachments[picture].FileName);
 
                 FileStream stream = new FileStream(rezPath, FileMode.Open);
 
@@ -2145,7 +2171,7 @@ namespace sysync_csharp
 
                 byte[] blogData = Convert.FromBase64String(data);
 
-                FileStream stream = new FileStream(strImagePath, FileMode.Open);
+                FileStream stream = new FileStream(strImagePath, FileMode.Create);
 
                 stream.Write(blogData, 0, blogData.Length);
 
