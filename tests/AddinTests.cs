@@ -133,9 +133,7 @@ public class AddinTests
         var outlook = StartOutlook(out _);
         try
         {
-            Click(outlook, "1");
-            Assert.True(ClientTests.Pump(() => ClientTests.FindWindow(null, QuarazoSyncClient.WindowTitle) != 0, 30));
-            // The click's request went out before the new client's window was up; the next one reaches it.
+            // The click waits for the new client's window, so its request reaches it.
             Click(outlook, "3");
             Assert.True(ClientTests.Pump(() => ClientTests.ClientLog().Contains("OpenStatusTab"), 5));
         }

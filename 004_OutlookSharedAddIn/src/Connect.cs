@@ -81,7 +81,18 @@ namespace OutlookSharedAddIn
                     ProcessStartInfo processInfo = new ProcessStartInfo();
                     processInfo.WindowStyle = ProcessWindowStyle.Minimized;
                     processInfo.FileName = OutlookClientPath;
-                    Process.Start(processInfo);
+                    Process.Start(processInfo)?.Dispose();
+                    // The requests go to the client's window, so the new client is given up to 30
+                    // seconds to open it.
+                    for (int wait = 0; wait < 300 && FindWindow(null, "Quarazo-Outlook Sync Client") == 0; wait++)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
+                }
+                currentProcess.Dispose();
+                foreach (Process proc in procs)
+                {
+                    proc.Dispose();
                 }
 
                 // Returns true whether the client was started or was already running. It returns
@@ -127,10 +138,13 @@ namespace OutlookSharedAddIn
         {
             try
             {
-                // The current Position is converted and assigned back. The saved
-                // CommandBarPosition key is not read.
-                MsoBarPosition position =
-                    (MsoBarPosition)(Convert.ToInt32(AddInToolBar.Position));
+                // The saved CommandBarPosition, an enum name such as "msoBarTop", is restored;
+                // without one the current Position is kept.
+                MsoBarPosition position;
+                if (!Enum.TryParse(ToolbarSettings.CommandBarPosition, out position))
+                {
+                    position = (MsoBarPosition)(Convert.ToInt32(AddInToolBar.Position));
+                }
                 AddInToolBar.Position = position;
 
                 int rowIndex = 0;
@@ -192,8 +206,8 @@ namespace OutlookSharedAddIn
                 ToolbarSettings.CommandBarLeft = left.ToString();
 
                 ToolbarSettings.CommandBarVisible = AddInToolBar.Visible.ToString();
-                // Position is stored as the enum name, such as "msoBarTop". It is saved but never
-                // parsed back on load.
+                // Position is stored as the enum name, such as "msoBarTop", and parsed back on
+                // load.
                 ToolbarSettings.CommandBarPosition = AddInToolBar.Position.ToString();
                 ToolbarSettings.CommandBarRowIndex = AddInToolBar.RowIndex.ToString();
             }
