@@ -17,6 +17,7 @@ namespace OutlookSharedAddIn
     public partial class Connect : Object, Extensibility.IDTExtensibility2
     {
         const string OutlookClientName = "WelteNex";
+        const string OutlookClientWindowTitle = "Quarazo-Outlook Sync Client";
         private Microsoft.Office.Interop.Outlook.Items items;
 
         private Microsoft.Office.Core.CommandBar AddInToolBar;
@@ -84,7 +85,7 @@ namespace OutlookSharedAddIn
                     Process.Start(processInfo)?.Dispose();
                     // The requests go to the client's window, so the new client is given up to 30
                     // seconds to open it.
-                    for (int wait = 0; wait < 300 && FindWindow(null, "Quarazo-Outlook Sync Client") == 0; wait++)
+                    for (int wait = 0; wait < 300 && FindWindow(null, OutlookClientWindowTitle) == 0; wait++)
                     {
                         System.Threading.Thread.Sleep(100);
                     }
@@ -125,7 +126,7 @@ namespace OutlookSharedAddIn
             {
                 // The client window is found by its title, not its class. When no such window
                 // exists, FindWindow gives zero and the message goes to a null handle.
-                IntPtr winHandle = (IntPtr)FindWindow(null, "Quarazo-Outlook Sync Client");
+                IntPtr winHandle = (IntPtr)FindWindow(null, OutlookClientWindowTitle);
                 SendMessage(winHandle, msg, IntPtr.Zero, System.IntPtr.Zero);
             }
             catch (System.Exception ex)
