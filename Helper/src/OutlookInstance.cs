@@ -34,8 +34,7 @@ namespace Helper
         /// </summary>
         public static Boolean ClearContactItemFields(Outlook.ContactItem contactItem)
         {
-            Boolean clearedTelephoneFields = false;
-            clearedTelephoneFields = ClearTelephoneFieldsForContactItem(contactItem);
+            Boolean clearedTelephoneFields = ClearTelephoneFieldsForContactItem(contactItem);
 
             if (!clearedTelephoneFields)
             {
@@ -196,12 +195,8 @@ namespace Helper
                 }
                 catch (System.Runtime.InteropServices.COMException comException)
                 {
-                    logger.WriteLog(MethodInfo.GetCurrentMethod().Name, ((Func<String>)(() =>
-                    {
-                        return "Even though there was a process called OUTLOOK, we " +
-                        "couldn't get it. Exception: " + comException.ToString();
-                    }
-                    ))());
+                    logger.WriteLog(MethodInfo.GetCurrentMethod().Name, "Even though there was a process called OUTLOOK, we " +
+                        "couldn't get it. Exception: " + comException.ToString());
 
                     // Both branches rethrow, so the error code changes nothing today.
                     if (comException.ErrorCode == ERROR_MK_E_UNAVAILABLE)
@@ -215,12 +210,8 @@ namespace Helper
                 }
                 catch (Exception ex)
                 {
-                    logger.WriteLog(MethodInfo.GetCurrentMethod().Name, ((Func<String>)(() =>
-                    {
-                        return "Even though there was a process called OUTLOOK, we " +
-                        "couldn't get it. Exception: " + ex.ToString();
-                    }
-                    ))());
+                    logger.WriteLog(MethodInfo.GetCurrentMethod().Name, "Even though there was a process called OUTLOOK, we " +
+                        "couldn't get it. Exception: " + ex.ToString());
 
                     throw ex;
                 }

@@ -11,7 +11,7 @@ namespace Helper
     /// </summary>
     public static class PhotoResizer
     {
-        private const Int32 CONST_SIZE = 160;
+        private const Int32 PHOTO_BOX_SIZE = 160;
 
         public static String resizeImage(String pathToImage, String fileName)
         {
@@ -19,7 +19,7 @@ namespace Helper
 
             try
             {
-                Size conversionSize = new Size(CONST_SIZE, CONST_SIZE);
+                Size conversionSize = new Size(PHOTO_BOX_SIZE, PHOTO_BOX_SIZE);
 
                 Image original = Image.FromStream(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(pathToImage)));
 
@@ -28,7 +28,7 @@ namespace Helper
 
                 //check if a resize is needed -- this is an extra precaution from outlook
                 //the photo is larger than the desired specs
-                if (originalHeight <= CONST_SIZE && originalWidth <= CONST_SIZE)//smaller than our conversion size we return the original file
+                if (originalHeight <= PHOTO_BOX_SIZE && originalWidth <= PHOTO_BOX_SIZE)//smaller than our conversion size we return the original file
                 {
                     original.Dispose();
 
@@ -120,12 +120,8 @@ namespace Helper
 
         private static String GetPathToResizedImage(String pathToImage)
         {
-            String destinationPath = String.Empty;
-
             // Only the file's extension is cut, so "C:\a.b\pic.png" becomes "C:\a.b\pic_resized.jpg".
-            destinationPath = System.IO.Path.ChangeExtension(pathToImage, null) + "_resized.jpg";
-
-            return destinationPath;
+            return System.IO.Path.ChangeExtension(pathToImage, null) + "_resized.jpg";
         }
 
         private static float GetResizePercentage(int sourceWidth, int sourceHeight,

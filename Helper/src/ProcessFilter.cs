@@ -17,7 +17,7 @@ namespace Helper
     public class ProcessFilter
     {
         /// <summary>
-        /// TOKEN_QUERY access right; DumpUserInfo repeats the same value locally.
+        /// TOKEN_QUERY access right, which DumpUserInfo asks for.
         /// </summary>
         public const int TOKEN_QUERY = 8;
         private const Int32 ERROR_NO_MORE_ITEMS = 259;
@@ -104,13 +104,10 @@ namespace Helper
 
         #region PRIVATE METHODS
         /// <summary>
-        /// Takes a process handle, despite the parameter name. The returned SID is a copy that the
-        /// caller frees with Marshal.FreeHGlobal.
+        /// The returned SID is a copy that the caller frees with Marshal.FreeHGlobal.
         /// </summary>
-        public static Boolean DumpUserInfo(IntPtr pToken, out IntPtr SID)
+        public static Boolean DumpUserInfo(IntPtr processHandle, out IntPtr SID)
         {
-            Int32 needed_for_TOKEN_QUERY_ACCCES = 8;
-
             IntPtr token_to_process = IntPtr.Zero;
             Boolean result = false;
 
@@ -118,7 +115,7 @@ namespace Helper
 
             try
             {
-                if (OpenProcessToken(pToken, needed_for_TOKEN_QUERY_ACCCES, ref token_to_process))
+                if (OpenProcessToken(processHandle, TOKEN_QUERY, ref token_to_process))
                 {
                     result = ProcessTokenToSid(token_to_process, out SID);
                     CloseHandle(token_to_process);

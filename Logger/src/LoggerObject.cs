@@ -74,11 +74,9 @@ namespace Logger
         {
             try
             {
-                // Uses outsideFolder as given; the outside flag and destPath do not affect the
-                // path.
+                // Uses outsideFolder as given; the outside flag does not affect the path.
                 this.outputFileName = "log_" + fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".log";
 
-                var destPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 this.pathToOutputFile = outsideFolder;
 
                 this.CheckAndCreateFolder(pathToOutputFile);
