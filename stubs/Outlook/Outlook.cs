@@ -103,10 +103,7 @@ namespace Microsoft.Office.Interop.Outlook
         /// The contacts as the file holds them now, so changes made by another process are seen.
         /// </summary>
         public Items Items { get { return new Items(this); } }
-        public Folders Folders { get; } = new Folders();
     }
-
-    public class Folders : List<MAPIFolder> { }
 
     /// <summary>
     /// The contacts of the file. Save and Delete write the file at once and raise the folder's

@@ -28,7 +28,7 @@ namespace sysync_csharp
         private GeneralHelper sharedGeneralHelper;
         private bool outlookHasBeenClosed;
 
-        DateTime STime;
+        DateTime lastSyncTime;
 
         private string installLocation = "";
 
@@ -144,7 +144,7 @@ namespace sysync_csharp
                 return retVal; // error
             }
 
-            return 0;
+            return LOCERR_OK;
         }
 
         void sharedGeneralHelper_OutlookClosedEvent()
@@ -173,39 +173,38 @@ namespace sysync_csharp
 
                 try
                 {
-                    MAPIFolder oInBox = oNmSpc.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
+                    MAPIFolder contactsFolder = oNmSpc.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
 
-                    oItemsTemp = oInBox.Items;
-                    Folders children = oInBox.Folders;
-                    DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Got here - folder name is: " + oInBox.Name);
+                    oItemsTemp = contactsFolder.Items;
+                    DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Got here - folder name is: " + contactsFolder.Name);
 
                     AddItemsToDictionaries(oItemsTemp);
-                    if (Marshal.IsComObject(oInBox))
-                        Marshal.ReleaseComObject(oInBox);
+                    if (Marshal.IsComObject(contactsFolder))
+                        Marshal.ReleaseComObject(contactsFolder);
                 }
                 catch (Exception e)
                 {
                     throw e;
                 }
 
-                return 0;
+                return LOCERR_OK;
             }
             catch (Exception e)
             {
                 DBLogger.WriteLog("initializeOutlookContactsV2", "Exception triggered: " + e.ToString());
-                if (e is COMException && (((COMException)e).ErrorCode == -2147221021))
+                if (e is COMException && (((COMException)e).ErrorCode == OutlookInstance.ERROR_MK_E_UNAVAILABLE))
                 {
-                    SyncInfo.LastErrorFromDBPlugin = 422;
-                    return 422;
+                    SyncInfo.LastErrorFromDBPlugin = syerror.DB_OutlookIsHanging;
+                    return syerror.DB_OutlookIsHanging;
                 }
-                if (e is COMException && (((COMException)e).ErrorCode == -2147023174))
+                if (e is COMException && (((COMException)e).ErrorCode == OutlookInstance.ERROR_RPC_SERVER_UNAVAILABLE))
                 {
-                    SyncInfo.LastErrorFromDBPlugin = 421;
-                    return 421;
+                    SyncInfo.LastErrorFromDBPlugin = syerror.DB_Unaccessible;
+                    return syerror.DB_Unaccessible;
                 }
             }
 
-            return 20999;
+            return syerror.LOCERR_UNDEFINED;
         }
 
         private void AddItemsToDictionaries(Items items)
@@ -267,7 +266,7 @@ namespace sysync_csharp
                 SDK_util.AddCapa(ref mCapa, "DESCRIPTION", "C# Example Module");
                 SDK_util.YesField(ref mCapa, "ADMIN_Info");
                 mc.d.DebugExotic(MethodBase.GetCurrentMethod().Name, SDK_util.Apo(mCapa));
-                return 0;
+                return LOCERR_OK;
             }
             catch (Exception e)
             {
@@ -275,7 +274,7 @@ namespace sysync_csharp
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Something went wrong: " + e.ToString());
             }
 
-            return 20999;
+            return syerror.LOCERR_UNDEFINED;
         }
 
         public ushort Module_PluginParams(uint mContext, string mConfigParams, uint engineVersion)
@@ -284,14 +283,14 @@ namespace sysync_csharp
             try
             {
                 mc.d.DebugDB(MethodBase.GetCurrentMethod().Name, SDK_util.Apo(mConfigParams) + " " + engineVersion.ToString("X"));
-                return 0;
+                return LOCERR_OK;
             }
             catch (Exception e)
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "An error was received in this method: " + e.ToString());
             }
 
-            return 20999;
+            return syerror.LOCERR_UNDEFINED;
         }
 
         public ushort Module_DeleteContext(uint mContext)
@@ -326,7 +325,7 @@ namespace sysync_csharp
                 }
             }
 
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort Session_CreateContext(out uint sContext, string sessionName, ref SDK_Interface_Struct sCB)
@@ -357,14 +356,13 @@ namespace sysync_csharp
                 sContext = ctx.fID;
 
                 ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, " " + ctx.fCtxName + " " + sContext.ToString("X"));
-                return 0x0000;
+                return LOCERR_OK;
             }
             catch (Exception e)
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Exception triggered: " + e.ToString());
                 sContext = 0x0000;
-                Exception throwEx = new Exception("Something went wrong when creating the Session Context. Detailed problem information: " + e.ToString(), e);
-                throw throwEx;
+                throw new Exception("Something went wrong when creating the Session Context. Detailed problem information: " + e.ToString(), e);
             }
         }
 
@@ -373,7 +371,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort Session_CheckDevice(uint sContext, string aDeviceID, out string sDevKey, out string nonce)
@@ -384,7 +382,7 @@ namespace sysync_csharp
 
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "devID=" + aDeviceID + " sDevKey=" + sDevKey + " nonce=" + nonce);
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public uint Session_PasswordMode(uint sContext)
@@ -399,7 +397,7 @@ namespace sysync_csharp
         public ushort Session_Login(uint sContext, string sUsername, ref string sPassword, out string sUsrKey)
         {
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
-            ushort err = 403;
+            ushort err = syerror.DB_Forbidden;
             SessionContext ctx = MySessionContext(sContext);
 
             sUsrKey = "";
@@ -446,14 +444,14 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort Session_GetNonce(uint sContext, out string nonce)
         {
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             nonce = "";
-            return 404;
+            return syerror.DB_NotFound;
         }
 
         public ushort Session_SaveNonce(uint sContext, string nonce)
@@ -462,7 +460,7 @@ namespace sysync_csharp
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name,nonce);
             mc.fNonce = nonce;
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort Session_SaveDeviceInfo(uint sContext, string aDeviceInfo)
@@ -471,7 +469,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, aDeviceInfo);
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort Session_GetDBTime(uint sContext, out string currentDBTime)
@@ -480,7 +478,7 @@ namespace sysync_csharp
             currentDBTime = "";
             SessionContext ctx = MySessionContext(sContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 404;
+            return syerror.DB_NotFound;
         }
 
         public void Session_ThreadMayChangeNow(uint sContext)
@@ -508,14 +506,14 @@ namespace sysync_csharp
 
                 DBLogger.CloseLogfile();
 
-                return 0x0000;
+                return LOCERR_OK;
             }
             catch (Exception e)
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Exception: " + e.ToString());
             }
 
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort CreateContext(out uint aContext, string aContextName, ref SDK_Interface_Struct aCB, string sDevKey, string sUsrKey)
@@ -550,7 +548,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "<none>");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public int FilterSupport(uint aContext, string aFilterRules)
@@ -558,7 +556,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "<none>");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort LoadAdminData(uint aContext, string aLocalDB, string aRemoteDB, out string adminData)
@@ -567,7 +565,7 @@ namespace sysync_csharp
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "dev=" + SDK_util.Apo(ctx.fDevKey) + " usr=" + SDK_util.Apo(ctx.fUsrKey) + " loc=" + SDK_util.Apo(aLocalDB) + " rem=" + SDK_util.Apo(aRemoteDB));
             adminData = "aDATA_C#";
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort SaveAdminData(uint aContext, string adminData)
@@ -575,7 +573,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "adminData=" + SDK_util.Apo(adminData));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort ReadNextMapItem(uint aContext, ref MapIDType mID, bool aFirst)
@@ -606,7 +604,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, SDK_util.MapInfo(ref mID));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort UpdateMapItem(uint aContext, ref MapIDType mID)
@@ -614,7 +612,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, SDK_util.MapInfo(ref mID));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort DeleteMapItem(uint aContext, ref MapIDType mID)
@@ -622,7 +620,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, SDK_util.MapInfo(ref mID));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public void ThreadMayChangeNow(uint aContext)
@@ -651,7 +649,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort StartDataRead(uint aContext, string lastToken, string resumeToken)
@@ -661,7 +659,7 @@ namespace sysync_csharp
             DStoreContext ctx = MyContext(aContext);
             ctx.fNthItem = 0;
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "last=" + SDK_util.Apo(lastToken) + " resume=" + SDK_util.Apo(resumeToken));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort ReadNextItem(uint aContext, ref ItemIDType aID, out string aItemData, out uint aStatus, bool aFirst)
@@ -669,7 +667,7 @@ namespace sysync_csharp
             DStoreContext ctx = MyContext(aContext);
 
             // Changes outside of SyncML agent
-            STime = Convert.ToDateTime(myDS.Tables["SyncTime"].Rows[0]["TimeInternal"]);
+            lastSyncTime = Convert.ToDateTime(myDS.Tables["SyncTime"].Rows[0]["TimeInternal"]);
 
             if (aFirst)
             {
@@ -704,7 +702,7 @@ namespace sysync_csharp
                     }
                     if (!string.IsNullOrEmpty(aItemData))
                     {
-                        if (STime < contact.LastModificationTime)
+                        if (lastSyncTime < contact.LastModificationTime)
                         {
                             aStatus = 1;
                         }
@@ -727,10 +725,10 @@ namespace sysync_csharp
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", "Exception: " + e.ToString());
                 aItemData = string.Empty;
                 aStatus = 0;
-                return 20999;
+                return syerror.LOCERR_UNDEFINED;
             }
 
-            return 0x0000;
+            return LOCERR_OK;
             
         }
 
@@ -740,10 +738,10 @@ namespace sysync_csharp
 
             string body = string.Empty;
             string iMAddress = string.Empty;
-            bool errorOccured = true;
+            bool redemptionSucceeded = true;
             string currentMethodName = MethodBase.GetCurrentMethod().Name;
             string errorString = string.Empty;
-            object info;
+            string info;
 
             try
             {
@@ -774,17 +772,17 @@ namespace sysync_csharp
                     errorString = "Couldn't cast COM object to RedemptionObject. Detail: " + ice.Message;
                     SyncInfo.processingErrors.Add(new ContactConversionExtractionError("", errorString, "", ""));
                     DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, errorString);
-                    errorOccured = false;
+                    redemptionSucceeded = false;
                 }
-                catch (Exception dmallex)
+                catch (Exception ex)
                 {
-                    errorString = "General Exception Received: " + dmallex.Message;
+                    errorString = "General Exception Received: " + ex.Message;
                     SyncInfo.processingErrors.Add(new ContactConversionExtractionError("", errorString, "", ""));
                     DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, errorString);
-                    errorOccured = false;
+                    redemptionSucceeded = false;
                 }
 
-                if (!errorOccured)
+                if (!redemptionSucceeded)
                 {
                     // Couldn't cast the contact into a RedemptionObject; receiving contact from normal Outlook Interop
                     try
@@ -1111,13 +1109,13 @@ namespace sysync_csharp
                     if (!String.IsNullOrEmpty(contact.Categories))
                     {
                         string categories = contact.Categories;
-                        string[] telephoneList = categories.Split(new Char[] { ',', ';' });
-                        for (int i = 0; i < telephoneList.Length; i++)
+                        string[] categoryList = categories.Split(new Char[] { ',', ';' });
+                        for (int i = 0; i < categoryList.Length; i++)
                         {
-                            if (telephoneList[i].Trim().Length > 0)
+                            if (categoryList[i].Trim().Length > 0)
                             {
                                 sb.Append("48[" + i + "]" + ":");
-                                sb.Append(telephoneList[i].Trim());
+                                sb.Append(categoryList[i].Trim());
                                 sb.Append(lineSeparator);
                             }
                         }
@@ -1155,7 +1153,7 @@ namespace sysync_csharp
                 return null;
             }
 
-            return (string)info;
+            return info;
         }
 
         public string GetTelephoneNumbers(ContactItem contact)
@@ -1227,10 +1225,10 @@ namespace sysync_csharp
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", e.ToString());
                 aItemData = string.Empty;
                 // An id that is not in the cache is not found; any other failure is an error.
-                return e is KeyNotFoundException ? (ushort)404 : (ushort)20999;
+                return e is KeyNotFoundException ? syerror.DB_NotFound : syerror.LOCERR_UNDEFINED;
             }
 
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort ReadItemAsKey(uint aContext, ref ItemIDType aID, uint aItemKey)
@@ -1247,7 +1245,7 @@ namespace sysync_csharp
             {
                 ContactItem contact = contactsIdsDictionary[aID.item];
                 Redemption.SafeContactItem aContactItem;
-                bool errorOccured = true;
+                bool redemptionSucceeded = true;
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
                 DStoreContext ctx = MyContext(aContext);
 
@@ -1259,7 +1257,7 @@ namespace sysync_csharp
                 catch
                 {
                     aContactItem = null;
-                    errorOccured = false;
+                    redemptionSucceeded = false;
                 }
 
                 if (!contact.HasPicture)
@@ -1267,7 +1265,7 @@ namespace sysync_csharp
                     aBlkSize = 0x0;
                     aTotSize = 0x0;
                     aLast = true;
-                    return 0x0000;
+                    return LOCERR_OK;
                 }
 
                 if (aFirst)
@@ -1285,7 +1283,7 @@ namespace sysync_csharp
                     Directory.CreateDirectory(strFolderPath);
                 }
 
-                if (errorOccured)
+                if (redemptionSucceeded)
                 {
                     // The picture is the attachment named ContactPicture.jpg, not always the first.
                     for (int i = 1; i <= aContactItem.Attachments.Count; i++)
@@ -1309,9 +1307,9 @@ namespace sysync_csharp
                     }
                 }
 
-                string rezPath = PhotoResizer.resizeImage(strImagePath, fileName);
+                string resizedPath = PhotoResizer.resizeImage(strImagePath, fileName);
 
-                FileStream stream = new FileStream(rezPath, FileMode.Open);
+                FileStream stream = new FileStream(resizedPath, FileMode.Open);
 
                 aTotSize = (uint)stream.Length;
                 stream.Seek(readTillNow, SeekOrigin.Begin);
@@ -1326,10 +1324,10 @@ namespace sysync_csharp
                     bytesToSend = new byte[stream.Length - readTillNow];
                 }
 
-                int rez = stream.Read(bytesToSend, 0, bytesToSend.Length);
+                int bytesRead = stream.Read(bytesToSend, 0, bytesToSend.Length);
 
                 // Check to see if this is the last part of the file. If so, indicate this
-                if (rez < aBlkSize)
+                if (bytesRead < aBlkSize)
                 {
                     aLast = true;
                 }
@@ -1338,17 +1336,17 @@ namespace sysync_csharp
                     aLast = false;
                 }
 
-                aBlkPtr = new byte[rez];
-                Array.Copy(bytesToSend, aBlkPtr, rez);
-                aBlkSize = (uint)rez;
-                readTillNow += rez;
+                aBlkPtr = new byte[bytesRead];
+                Array.Copy(bytesToSend, aBlkPtr, bytesRead);
+                aBlkSize = (uint)bytesRead;
+                readTillNow += bytesRead;
 
                 stream.Close();
                 stream.Dispose();
 
                 // Delete the 2 unnecessary files
                 DeleteFileAtPath(strImagePath);
-                DeleteFileAtPath(rezPath);
+                DeleteFileAtPath(resizedPath);
             }
             catch (Exception e)
             {
@@ -1357,7 +1355,7 @@ namespace sysync_csharp
                 aTotSize = 0x0;
                 aLast = true;
             }
-            return 0x0000;
+            return LOCERR_OK;
         }
 
 
@@ -1367,7 +1365,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort StartDataWrite(uint aContext)
@@ -1375,7 +1373,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort InsertItem(uint aContext, string aItemData, ref ItemIDType newID)
@@ -1417,7 +1415,7 @@ namespace sysync_csharp
             {
                 SyncInfo.processingErrors.Add(new ContactInsertionUpdateError(newID.item, string.Format("Item unparsable. {0}", ite.Message), ite.ContactFirstName, ite.ContactLastName));
                 DBLogger.WriteLog("InsertItem (Exception) - item unparsable", ite.ToString());
-                return 415;
+                return syerror.DB_Unsupported;
             }
             catch (Exception e)
             {
@@ -1434,10 +1432,10 @@ namespace sysync_csharp
                 }
                 SyncInfo.processingErrors.Add(new ContactInsertionUpdateError(newID.item, string.Format("Item could not be saved. {0}", e.Message), firstName, lastName));
                 DBLogger.WriteLog("InsertItem (Exception)", e.ToString());
-                return 415;
+                return syerror.DB_Unsupported;
             }
 
-            return 0x0;
+            return LOCERR_OK;
         }
 
         public string ExtractItemField(int index, string aItemData)
@@ -1590,7 +1588,7 @@ namespace sysync_csharp
                 int index = 48;
                 int altIndex = 50;
                 string data = string.Empty;
-                string result1 = string.Empty;
+                string categories = string.Empty;
                 int i = 0;
                 while (true)
                 {
@@ -1599,14 +1597,14 @@ namespace sysync_csharp
                     {
                         break;
                     }
-                    if (result1.Length > 0)
+                    if (categories.Length > 0)
                     {
-                        result1 += ",";
+                        categories += ",";
                     }
-                    result1 += data;
+                    categories += data;
                     i++;
                 }
-                contact.Categories = result1;
+                contact.Categories = categories;
 
                 string dateA = ExtractItemField("49", aItemData, Fields.Anniversary.ToString() + "[1]", "50", ":");
                 DateTime resultA;
@@ -1910,7 +1908,7 @@ namespace sysync_csharp
             {
                 SyncInfo.processingErrors.Add(new ContactInsertionUpdateError(aID.item, string.Format("Item unparsable. {0}", ite.Message), ite.ContactFirstName, ite.ContactLastName));
                 DBLogger.WriteLog("UpdateItem (Exception) - item unparsable", ite.ToString());
-                return 415;
+                return syerror.DB_Unsupported;
             }
             catch (Exception e)
             {
@@ -1927,10 +1925,10 @@ namespace sysync_csharp
                 }
                 SyncInfo.processingErrors.Add(new ContactInsertionUpdateError(aID.item, string.Format("Item could not be saved. {0}", e.Message), firstName, lastName));
                 DBLogger.WriteLog("UpdateItem (Exception)", e.ToString());
-                return 415;
+                return syerror.DB_Unsupported;
             }
 
-            return 0x0;
+            return LOCERR_OK;
         }
 
         public ushort UpdateItemAsKey(uint aContext, uint aItemKey, ref ItemIDType aID, ref ItemIDType updID)
@@ -1946,7 +1944,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort DeleteItem(uint aContext, ref ItemIDType aID)
@@ -1970,9 +1968,9 @@ namespace sysync_csharp
             catch (Exception e)
             {
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", e.ToString());
-                return 510;
+                return syerror.DB_Error;
             }
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort DeleteSyncSet(uint aContext)
@@ -1980,7 +1978,7 @@ namespace sysync_csharp
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort WriteBlob(uint aContext, ref ItemIDType aID, string aBlobID, byte[] aBlkPtr, uint aBlkSize, uint aTotSize, bool aFirst, bool aLast)
@@ -1992,7 +1990,7 @@ namespace sysync_csharp
                 if (aBlkSize <= 0)
                 {
                     DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "No data to write.");
-                    return 0x0000; // no data to write
+                    return LOCERR_OK; // no data to write
                 }
 
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "BlobId: " + aBlobID + "; Blk Size: " + aBlkSize + "; Total Size: " + aTotSize + "; Is First: " + aFirst + "; Is Last: " + aLast);
@@ -2046,7 +2044,7 @@ namespace sysync_csharp
                     catch (Exception e)
                     {
                         DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Problem when saving the contact: " + e.ToString());
-                        return 510;
+                        return syerror.DB_Error;
                     }
                 }
 
@@ -2057,14 +2055,14 @@ namespace sysync_csharp
                 DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name + " (Exception)", e.ToString());
             }
 
-            return 0x0000;
+            return LOCERR_OK;
         }
         public ushort DeleteBlob(uint aContext, ref ItemIDType aID, string blobID)
         {
             DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "");
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "");
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort EndDataWrite(uint aContext, bool success, out string newToken)
@@ -2073,7 +2071,7 @@ namespace sysync_csharp
             newToken = "newToken_XXX";
             DStoreContext ctx = MyContext(aContext);
             ctx.d.DebugDB(MethodBase.GetCurrentMethod().Name, "success=" + success + " new=" + SDK_util.Apo(newToken));
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         public ushort DeleteContext(uint aContext)
@@ -2084,7 +2082,7 @@ namespace sysync_csharp
             mc.dl.Remove(ctx);
 
             DeleteTempImageFolder();
-            return 0x0000;
+            return LOCERR_OK;
         }
 
         private bool DeleteTempImageFolder()
@@ -2129,9 +2127,9 @@ namespace sysync_csharp
                 }
 
                 aContactItem.Attachments[picture].SaveAsFile(strImagePath);
-                string rezPath = PhotoResizer.resizeImage(strImagePath, aContactItem.Attachments[picture].FileName);
+                string resizedPath = PhotoResizer.resizeImage(strImagePath, aContactItem.Attachments[picture].FileName);
 
-                FileStream stream = new FileStream(rezPath, FileMode.Open);
+                FileStream stream = new FileStream(resizedPath, FileMode.Open);
 
                 byte[] b = new byte[stream.Length];
 
@@ -2141,7 +2139,7 @@ namespace sysync_csharp
                 stream.Close();
 
                 DeleteFileAtPath(strImagePath);
-                DeleteFileAtPath(rezPath);
+                DeleteFileAtPath(resizedPath);
 
                 return data;
             }
@@ -2169,11 +2167,11 @@ namespace sysync_csharp
                     Directory.CreateDirectory(strFolderPath);
                 }
 
-                byte[] blogData = Convert.FromBase64String(data);
+                byte[] photoData = Convert.FromBase64String(data);
 
                 FileStream stream = new FileStream(strImagePath, FileMode.Create);
 
-                stream.Write(blogData, 0, blogData.Length);
+                stream.Write(photoData, 0, photoData.Length);
 
                 stream.Close();
 
