@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Reflection;
 using Logger;
 using Helper;
+using sysync_csharp;
 
 namespace WelteNex
 {
@@ -119,10 +120,10 @@ namespace WelteNex
       uint BSize = 0;
       switch (aValType)
       {
-        case 1: BSize = ByteSize; break;
-        case 2: BSize = ShortSize; break;
-        case 3: BSize = IntSize; break;
-        case 4: BSize = LongSize; break;
+        case engine_defs.VALTYPE_INT8: BSize = ByteSize; break;
+        case engine_defs.VALTYPE_INT16: BSize = ShortSize; break;
+        case engine_defs.VALTYPE_INT32: BSize = IntSize; break;
+        case engine_defs.VALTYPE_INT64: BSize = LongSize; break;
       }
       return BSize;
     }// BSize
@@ -167,7 +168,7 @@ namespace WelteNex
       // An incoming 204 ("not found" from an earlier call) is cleared so the read still runs, and
       // it is put back if this read succeeds. Any other nonzero incoming code skips the read and
       // returns 0, so a chain of calls stops at the first real error.
-      bool wasNotFound = (err==204);
+      bool wasNotFound = (err==syerror.DB_NoContent);
       if (wasNotFound) err = LOCERR_OK;
       if (err==LOCERR_OK) {
         byte[] buffer = new byte[BSize(aValType)];
@@ -175,16 +176,16 @@ namespace WelteNex
         err = u.GetValue(aKeyH,aValName,aValType,buffer,out aActSize);
         if (err==LOCERR_OK) GetInt = ToInt(buffer);
         // The engine's 20042 and 404 are both reported to callers as 204.
-        if ((err==20042) || (err==404)) err = 204;
+        if ((err==syerror.LOCERR_OUTOFRANGE) || (err==syerror.DB_NotFound)) err = syerror.DB_NoContent;
       }
-      if (wasNotFound && (err==LOCERR_OK)) err=204;
+      if (wasNotFound && (err==LOCERR_OK)) err=syerror.DB_NoContent;
       return GetInt;
     }// GetInt
 
     static ushort GetInt16(uint aKeyH, string aValName, out ushort aValue)
     {
       ushort err = 0;
-      aValue = (ushort)GetInt(aKeyH, aValName, 2, ref err);
+      aValue = (ushort)GetInt(aKeyH, aValName, engine_defs.VALTYPE_INT16, ref err);
       return err;
     }// GetInt16
     
@@ -215,11 +216,11 @@ namespace WelteNex
       // plus one byte and the read is retried.
       byte[] Buffer = new byte[80];
       uint actSize;
-      err = u.GetValue(aKeyH,aValName,20,Buffer,out actSize);
-      if (err == 20040) {
-        actSize = GetSize(aKeyH,aValName,20);
+      err = u.GetValue(aKeyH,aValName,engine_defs.VALTYPE_TEXT,Buffer,out actSize);
+      if (err == syerror.LOCERR_TRUNCATED) {
+        actSize = GetSize(aKeyH,aValName,engine_defs.VALTYPE_TEXT);
         Buffer = new byte[actSize+1];
-        err = u.GetValue(aKeyH,aValName, 20, Buffer, out actSize);
+        err = u.GetValue(aKeyH,aValName, engine_defs.VALTYPE_TEXT, Buffer, out actSize);
       }
       if (err==LOCERR_OK) {
         System.Text.UTF8Encoding utf8Decoder = new System.Text.UTF8Encoding();
@@ -234,8 +235,8 @@ namespace WelteNex
     static ushort SetInt8(uint aKeyH, string aValName, byte aValue)
     {
       byte[] buffPtr;
-      buffPtr = ToByteArray(aValue,1);
-      return u.SetValue(aKeyH,aValName,1,buffPtr,(uint)buffPtr.Length);
+      buffPtr = ToByteArray(aValue,engine_defs.VALTYPE_INT8);
+      return u.SetValue(aKeyH,aValName,engine_defs.VALTYPE_INT8,buffPtr,(uint)buffPtr.Length);
     } // SetInt8
 
 
@@ -252,9 +253,9 @@ namespace WelteNex
       }
       System.Text.UTF8Encoding utf8Decoder = new System.Text.UTF8Encoding();
       // Strings are passed to the engine as UTF-8 bytes with no terminator. The length is given
-      // separately. Value type 20 is used for strings throughout this class.
+      // separately. Value type VALTYPE_TEXT is used for strings throughout this class.
       byte [] utf8Str = utf8Decoder.GetBytes(aText);
-      err = u.SetValue(aKeyH,aValName,20,utf8Str,(uint)utf8Str.Length);
+      err = u.SetValue(aKeyH,aValName,engine_defs.VALTYPE_TEXT,utf8Str,(uint)utf8Str.Length);
       return err;
     }// SetStr
 
@@ -280,7 +281,7 @@ namespace WelteNex
       l_err = uiapp.GetInt16(key, "settingsstatus", out status);
       // The status is read again after the overwrite write, so the later steps run only if that
       // second read succeeds.
-      if (l_err != 0 || status == (ushort)20010)
+      if (l_err != 0 || status == syerror.LOCERR_CFGPARSE)
       {
         l_err = uiapp.SetInt8(key, "overwrite", 1);
         l_err = uiapp.GetInt16(key, "settingsstatus", out status);
@@ -288,8 +289,9 @@ namespace WelteNex
 
       if (l_err == 0)
       {
-        // Selector -2 is the same profile selector Open_Engine uses before it falls back to -5.
-        l_err = u.OpenSubkey(out keyS, key, -2);
+        // KEYVAL_ID_FIRST is the same profile selector Open_Engine uses before it falls back to
+        // KEYVAL_ID_NEW_DEFAULT.
+        l_err = u.OpenSubkey(out keyS, key, engine_defs.KEYVAL_ID_FIRST);
         if (l_err == 0)
         {
           l_err = u.OpenKeyByPath(out keyT, keyS, "targets");
@@ -435,7 +437,7 @@ namespace WelteNex
                   dataFilePath = appData + "\\syncml_client_" + targetDB;
 
                   // is textmode is set to legacy Outlook which cannot handle digits & email. 
-                  u.SetTextMode(theKey, 4, 4, false); // set outlook/activsync textmode USED BY DBPLUGIN / SETTINGS and passed there where needed
+                  u.SetTextMode(theKey, engine_defs.CHS_UTF8, engine_defs.LEM_CSTR, false); // set outlook/activsync textmode USED BY DBPLUGIN / SETTINGS and passed there where needed
 
                   // configration variables
                   uiapp.SetStr(theKey, "session", fPluginSession);
@@ -518,21 +520,21 @@ namespace WelteNex
 
                       // Force settingsstatus to scrUpdated
                       err = uiapp.GetInt16(profilesKeyInner, "settingsstatus", out status);
-                      if (err != 0 || status == (ushort)20010)
+                      if (err != 0 || status == syerror.LOCERR_CFGPARSE)
                       {
                           err = uiapp.SetInt8(profilesKeyInner, "overwrite", 1);
                           err = uiapp.GetInt16(profilesKeyInner, "settingsstatus", out status);
                       }
-                      err = OpenSubKeyByValueFromParentKeyAndDoAction(-2, profilesKeyInner, out keyForThisProfile, false, (profileKeyForThisProfile, theError) =>
+                      err = OpenSubKeyByValueFromParentKeyAndDoAction(engine_defs.KEYVAL_ID_FIRST, profilesKeyInner, out keyForThisProfile, false, (profileKeyForThisProfile, theError) =>
                           {
 
 
-                              // If no profile is found with -2, selector -5 is tried. Its handle
+                              // If no profile is found, KEYVAL_ID_NEW_DEFAULT is tried. Its handle
                               // and code replace this action's parameters, so the checks below see
                               // the result of the second try.
-                              if (theError == 204)
+                              if (theError == syerror.DB_NoContent)
                               {
-                                  OpenSubKeyByValueFromParentKeyAndDoAction(-5, profilesKeyInner, out keyForThisProfile, false, (newProfileKeyForThisProfile, theError2) =>
+                                  OpenSubKeyByValueFromParentKeyAndDoAction(engine_defs.KEYVAL_ID_NEW_DEFAULT, profilesKeyInner, out keyForThisProfile, false, (newProfileKeyForThisProfile, theError2) =>
                                       {
                                           profileKeyForThisProfile = newProfileKeyForThisProfile;
                                           theError = theError2;
@@ -543,9 +545,9 @@ namespace WelteNex
                               // profile is written.
                               if (theError == 0 && profileKeyForThisProfile != 0)
                               {
-                                  byte TMP_UI_APP_CONNECTION_ENCODE = 1; // WBXML
-                                  if (fUseXML) { TMP_UI_APP_CONNECTION_ENCODE = 2; } // XML
-                                  uiapp.SetInt8(profileKeyForThisProfile, "encoding", TMP_UI_APP_CONNECTION_ENCODE);
+                                  byte encoding = 1; // WBXML
+                                  if (fUseXML) { encoding = 2; } // XML
+                                  uiapp.SetInt8(profileKeyForThisProfile, "encoding", encoding);
                                   uiapp.SetStr(profileKeyForThisProfile, "serverURI", fServerURL);
                                   uiapp.SetStr(profileKeyForThisProfile, "serverUser", fUser);
                                   uiapp.SetStr(profileKeyForThisProfile, "serverPassword", fPwd);
@@ -631,8 +633,8 @@ namespace WelteNex
           {
               loggerConnectEngine.WriteLog(MethodBase.GetCurrentMethod().Name, "Exception: " + e.ToString());
               loggerConnectEngine.CloseLog();
-              // 20999 is the general code for any exception. GetPostResponse uses the same value.
-              return 20999;
+              // LOCERR_UNDEFINED is the general code for any exception. GetPostResponse uses the same value.
+              return syerror.LOCERR_UNDEFINED;
           }
       }
 
@@ -677,7 +679,7 @@ namespace WelteNex
 
           // connectURI and contentType are read from the session key for every post, so each
           // message goes to the address the engine reports at that moment.
-          err = u.OpenSessionKey(fSessionH, out newKey, (short)0);
+          err = u.OpenSessionKey(fSessionH, out newKey, 0);
           if (err == LOCERR_OK)
           {
               // The key is removed from the chain only when CloseKey succeeds, so a key that
@@ -761,7 +763,7 @@ namespace WelteNex
               {
                   // Any failure of GetResponse, including timeouts and HTTP error statuses, is
                   // reported as 20043. DoSyncSession turns 20043 into STEPCMD_TRANSPFAIL.
-                  return 20043;
+                  return syerror.LOCERR_TRANSPFAIL;
               }
               Stream receiveStream = response.GetResponseStream();
               int i = 0;
@@ -793,7 +795,7 @@ namespace WelteNex
               DBLogger.WriteLog(MethodBase.GetCurrentMethod().Name, "Something happened: " + e.ToString());
               // Closing the response closes its stream too and frees the connection.
               if (response != null) response.Close();
-              return 20999;
+              return syerror.LOCERR_UNDEFINED;
           }
       }
 
@@ -857,8 +859,6 @@ namespace WelteNex
       // get the session ID
       fSessionID = SessionID();
 
-      int z = 0;
-      
       do 
       {
           // A cancel request is turned into one ABORT step for the engine, and the flag is reset
@@ -891,12 +891,12 @@ namespace WelteNex
           err = u.SessionStep(fSessionH, ref stepCmd, ref progressInfo);
           // The engine reports 20015 when the session has ended normally. That code is treated as
           // DONE, not as an error.
-          if (err == 20015)
+          if (err == syerror.LOCERR_WRONGUSAGE)
           {
               stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_DONE;
               err = 0;
           }
-          if (err == 204)
+          if (err == syerror.DB_NoContent)
           {
               Console.WriteLine("GOT HERE");
           }
@@ -951,7 +951,7 @@ namespace WelteNex
                           break;
                       case (short)sysync_csharp.TProgressEventEnum.PEV_DISPLAY100: // Not Outlook specific
                           string display;
-                          err = u.OpenSessionKey(fSessionH, out newKey, (short)0);
+                          err = u.OpenSessionKey(fSessionH, out newKey, 0);
                           if (err == LOCERR_OK)
                           {
                               KeyChain.AddKeyToChain((int)newKey, new SyncKey("open session key - in case engine_defs.PEV_DISPLAY100"));
@@ -1014,9 +1014,9 @@ namespace WelteNex
                           // Any failure ends the session as a failed receive. 20043 also sets
                           // commandStep so the caller can tell it apart from other errors.
                           stepCmd = (short)sysync_csharp.TEngine_StepCmd.STEPCMD_TRANSPFAIL;
-                          if (err == 20043)
+                          if (err == syerror.LOCERR_TRANSPFAIL)
                           {
-                              commandStep = 20043;
+                              commandStep = syerror.LOCERR_TRANSPFAIL;
                           }
                           opRetCode = uiapp.CONNECTION_ERROR_RECEIVING;
                       }
@@ -1026,10 +1026,9 @@ namespace WelteNex
                       }
                   break;
               case (short)sysync_csharp.TEngine_StepCmd.STEPCMD_ERROR:
-                  // docn't care here
+                  // don't care here
                   break;
           } // switch
-          z += 1;
       } while (stepCmd != (short)sysync_csharp.TEngine_StepCmd.STEPCMD_DONE && stepCmd != (short)sysync_csharp.TEngine_StepCmd.STEPCMD_ERROR);
 
       // A value set inside the loop (abort, retry or 20043) is kept. Otherwise the caller gets the
@@ -1039,13 +1038,13 @@ namespace WelteNex
       // this happens in case an error happened in SessionStep function
       if (err == LOCERR_OK)
       {
-        err = (ushort)innerErr;      
+        err = innerErr;      
       }
       else
       {
         // Transport codes 1 and 2 replace the engine's error, but 20043 is passed through
         // unchanged.
-        if (err != 20043 && opRetCode!=0) err = opRetCode;
+        if (err != syerror.LOCERR_TRANSPFAIL && opRetCode!=0) err = opRetCode;
       }
 
         WriteLog("");
@@ -1133,7 +1132,7 @@ namespace WelteNex
 
         // Integer division splits the bar into three stages of about 33 percent each. For example,
         // 5 of 10 gives 100*5/30 = 16. The callers check that fromTotal is not 0.
-        int chunk = Convert.ToInt32(((100 * numberOfProcessedChanges) / (3 * fromTotal)));
+        int chunk = (100 * numberOfProcessedChanges) / (3 * fromTotal);
 
         switch (stageOfSyncing)
         {
