@@ -113,7 +113,7 @@ namespace OutlookSharedAddIn
                 StartSyncClient();
                 // A button's Tag holds a number, and the message sent is 700 plus it. For example,
                 // Tag "3" sends 703. A missing or non-numeric Tag throws and is ignored.
-                SendWindowMessage(Int32.Parse((Ctrl as CommandBarButton).Tag) + 700);
+                SendWindowMessage(Int32.Parse(Ctrl.Tag) + 700);
             }
             catch (System.Exception)
             {
@@ -144,7 +144,7 @@ namespace OutlookSharedAddIn
                 MsoBarPosition position;
                 if (!Enum.TryParse(ToolbarSettings.CommandBarPosition, out position))
                 {
-                    position = (MsoBarPosition)(Convert.ToInt32(AddInToolBar.Position));
+                    position = AddInToolBar.Position;
                 }
                 AddInToolBar.Position = position;
 
@@ -170,17 +170,13 @@ namespace OutlookSharedAddIn
                 {
                     left = 0;
                 }
-                else
-                {
-                    left = Convert.ToInt32(ToolbarSettings.CommandBarLeft);
-                }
                 // Same rule as Top, using half the primary screen width. For example, on a
                 // 1920-pixel screen it opens at 960.
                 AddInToolBar.Left = left != 0 ? left : Screen.PrimaryScreen.Bounds.Width / 2;
 
                 bool visibility = true;
                 // Visibility defaults to true when the value is empty or is not "True" or "False".
-                if (!bool.TryParse(ToolbarSettings.CommandBarVisible.ToString(), out visibility))
+                if (!bool.TryParse(ToolbarSettings.CommandBarVisible, out visibility))
                 {
                     visibility = true;
                 }
@@ -200,11 +196,8 @@ namespace OutlookSharedAddIn
         {
             try
             {
-                var top = AddInToolBar.Top;
-                ToolbarSettings.CommandBarTop = top.ToString();
-
-                var left = AddInToolBar.Left;
-                ToolbarSettings.CommandBarLeft = left.ToString();
+                ToolbarSettings.CommandBarTop = AddInToolBar.Top.ToString();
+                ToolbarSettings.CommandBarLeft = AddInToolBar.Left.ToString();
 
                 ToolbarSettings.CommandBarVisible = AddInToolBar.Visible.ToString();
                 // Position is stored as the enum name, such as "msoBarTop", and parsed back on
