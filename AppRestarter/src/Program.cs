@@ -33,7 +33,7 @@ namespace AppRestarter
                 if (args.Length > 1)
                     if (args[0].Equals("true", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        System.Console.WriteLine("Argument 0: " + args[0].ToString());
+                        System.Console.WriteLine("Argument 0: " + args[0]);
                         startSyncingOnAppRestart = true;  
                     }
 

@@ -141,7 +141,7 @@ namespace Logger
                     var sortableList = files.ToList();
                     // Sorts oldest first by last write time, so the loop below deletes the oldest
                     // files.
-                    sortableList.Sort(CompareFilesCreatedDate);
+                    sortableList.Sort(CompareFilesLastWriteTime);
                     files = sortableList.ToArray();
 
                     // Keeping four before the new file is created leaves five logs afterwards.
@@ -161,14 +161,14 @@ namespace Logger
             { }
         }
 
-        private int CompareFilesCreatedDate(string pathToFile1, string pathToFile2)
+        private int CompareFilesLastWriteTime(string pathToFile1, string pathToFile2)
         {
             // Last write time is compared, not creation time, so a log still being written counts
             // as newest.
-            DateTime created1 = System.IO.File.GetLastWriteTime(pathToFile1);
-            DateTime created2 = System.IO.File.GetLastWriteTime(pathToFile2);
+            DateTime written1 = System.IO.File.GetLastWriteTime(pathToFile1);
+            DateTime written2 = System.IO.File.GetLastWriteTime(pathToFile2);
 
-            return created1.CompareTo(created2);
+            return written1.CompareTo(written2);
         }
 
         private void CheckAndCreateFolder(string pathToFolder)
